@@ -1,0 +1,32 @@
+#region Using Directives
+
+
+using UnityEngine;
+
+#endregion
+
+#region Class PlayerSpawner
+
+public class PlayerSpawner : MonoBehaviour
+{
+    #region Methods
+
+    private void Start()
+    {
+        if (PhotonNetwork.connected == false)
+        {
+            return;
+        }
+    }
+
+    public void CreateLocalPlayer(Team team)
+    {
+        // The team is sent as an int so every client receives it in the instantiation data.
+        object[] objArray1 = new object[] { (int)team };
+        GameObject ship = PhotonNetwork.Instantiate("Ship", Vector3.zero, Quaternion.identity, 0, objArray1);
+    }
+
+    #endregion
+}
+
+#endregion

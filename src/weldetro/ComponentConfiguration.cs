@@ -1,0 +1,24 @@
+using UnityEngine;
+using UnityEngine.UI;
+using weldetro;
+
+namespace weldetro
+{
+    public class ComponentConfiguration : UIDialog
+    {
+        public override void Start()
+        {
+        }
+
+        public override void Update()
+        {
+            ApplicationManager applicationManager = ApplicationManager.instance;
+            UIManager uiManager = UIManager.instance;
+            // Hides this dialog on every frame while a fullscreen dialog is shown.
+            if (uiManager.isFullscreenDialogDisplayed == true)
+            {
+                dialog.Hide();
+            }
+        }
+    }
+}
