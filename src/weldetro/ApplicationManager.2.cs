@@ -8,9 +8,7 @@ using System.Runtime;
 using FB;
 using Sirenix.OdinInspector;
 using weldetro.json;
-using DG.Tweening;
 using ExitGames.Client.Photon;
-using Rewired;
 
 namespace weldetro
 {
@@ -773,6 +771,7 @@ namespace weldetro
                 return;
             }
 
+            UpdateMousePosition();
             UpdateMouseButtonInput();
 
             var inputManager = WeldetroInputManager.instance;

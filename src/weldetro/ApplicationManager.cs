@@ -2,15 +2,14 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using PRIBETRO;
 using PhotonChatUI;
 using DbgTools;
 using UnityEngine;
 using ExitGames;
-using UnityEngine.Diagnostics;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using weldetro.json;
+using FB;
 using Debug = UnityEngine.Debug;
 
 namespace weldetro {

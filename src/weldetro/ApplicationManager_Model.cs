@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using UnityEngine;
 using System.IO;
 using Photon;
-using UnityEngine.Profiling;
+using DbgTools;
 using System.Xml;
 
 namespace weldetro

@@ -1,4 +1,3 @@
-using EasyJSON;
 
 using System.Collections.Generic;
 

@@ -6,6 +6,19 @@ namespace weldetro
 {
     public class ComponentConfiguration : UIDialog
     {
+        [SerializeField] private ComponentConfigButtons m_ComponentConfigButtons = null;
+        [SerializeField] private ComponentInfo m_ComponentInfo = null;
+
+        public ComponentConfigButtons componentConfigButtons
+        {
+            get { return m_ComponentConfigButtons; }
+        }
+
+        public ComponentInfo componentInfo
+        {
+            get { return m_ComponentInfo; }
+        }
+
         public override void Start()
         {
         }

@@ -1,0 +1,9 @@
+namespace weldetro
+{
+	/// <summary>
+	/// The networked view of a ModelController: its PhotonView tells whether this client owns it.
+	/// </summary>
+	public class ModelControllerView : Photon.MonoBehaviour
+	{
+	}
+}

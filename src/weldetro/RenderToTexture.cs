@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace weldetro
+{
+	/// <summary>
+	/// On a camera: renders it into a texture while enabled (the workbench view).
+	/// </summary>
+	public class RenderToTexture : MonoBehaviour
+	{
+	}
+}
