@@ -110,6 +110,8 @@ namespace weldetro
 				m_ModelGameObject.transform.SetParent(transform, false);
 			}
 
+			// The pilot lives across scene loads, as the avatar parented to it does.
+			DontDestroyOnLoad(gameObject);
 			m_LastResetTime = Time.time;
 			s_ModelControllers.Add(this);
 			ApplicationManager am = ApplicationManager.instance;

@@ -396,8 +396,10 @@ namespace weldetro
 
 		// ---- state machine ----
 
+		/// <summary>Only a change of state is called back.</summary>
 		private void SetApplicationState(int state)
 		{
+			bool changed = m_ApplicationState != state;
 			m_ApplicationState = state;
 			if (m_HasModel)
 			{
@@ -405,6 +407,10 @@ namespace weldetro
 					SetModelState(MODEL_STATE_WORKBENCH);
 				else if (state == APP_STATE_FLIGHT)
 					SetModelState(MODEL_STATE_FLIGHT);
+			}
+			if (!changed)
+			{
+				return;
 			}
 			var change = new FsmChange();
 			change.eventName = "changeComplete";
