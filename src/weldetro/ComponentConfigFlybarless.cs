@@ -226,6 +226,7 @@ namespace weldetro
                         // sent before the rows are updated.
                         updateAttribs(slider.data, valStr, "true", "update" + slider.data);
                     }
+                    m_UpdateSliderQueue.Clear();
 
                     applicationManager.SendPluginEvent("applyFlybarless", new PluginEvent());
 

@@ -307,6 +307,7 @@ namespace Weldetro.Tests
 				Assert.True(Time.time - batch > 2.9f);
 				game.Step();
 				Assert.Equal(1, Writes(game, Stick));
+				Assert.Equal(1, Writes(game, Titles[0]));
 				Assert.Equal(50f * 1.161f, AttribF(game, Stick), 3);
 
 				game.Run(4f);
