@@ -75,6 +75,14 @@ namespace UnityEngine
 			Input.Reset();
 			Application.Reset();
 			Screen.Reset();
+			Cursor.visible = true;
+			Cursor.SetCursor(null, Vector2.zero, CursorMode.Auto);
+			QualitySettings.SetQualityLevel(3);
+			QualitySettings.antiAliasing = 0;
+			QualitySettings.maxQueuedFrames = 2;
+			QualitySettings.vSyncCount = 1;
+			Shader.globalMaximumLOD = int.MaxValue;
+			AudioListener.volume = 1f;
 			AssetBundle.s_Loaded.Clear();
 			Resources.s_Cache.Clear();
 			PlayerPrefs.Reset();
