@@ -793,8 +793,8 @@ namespace weldetro
         }
         
         /// <summary>
-        /// Registers the instance, keeps it across scene loads and subscribes to
-        /// ApplicationManager's static model and scene callbacks.
+        /// Registers the instance, keeps it across scene loads, subscribes to
+        /// ApplicationManager's static model and scene callbacks and keeps the scene last loaded.
         /// </summary>
         public void Awake()
         {
@@ -806,6 +806,8 @@ namespace weldetro
                 ApplicationManager.modelLoading += ModelLoading;
                 ApplicationManager.modelReady   += ModelReady;
                 ApplicationManager.sceneReady   += SceneReady;
+                // The initial load announces the scene last loaded.
+                SceneManager.sceneLoaded += (s, l) => { scene = s; loadSceneMode = l; };
             }
             catch (Exception e )
             {

@@ -26,6 +26,7 @@ namespace Weldetro.Tests
 				try
 				{
 					game.RunUntil(() => ended > 0, 30f, "loadEnded");
+					Assert.Equal(25, Game.Get<System.Collections.Generic.Dictionary<string, AssetBundle>>(LoadingManager.instance, "m_ComponentAssetBundles").Count);
 				}
 				finally
 				{
