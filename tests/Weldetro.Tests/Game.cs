@@ -29,7 +29,9 @@ namespace Weldetro.Tests
 			Directory.SetCurrentDirectory(folder);
 			Application.dataPath = AppContext.BaseDirectory;
 			EngineLoop.Reset("StartMenu");
-			foreach (var f in typeof(MultiplayerConnector).GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+			// The scripts' static state (connection flags, load events) starts clean, as in a new process.
+			foreach (var f in typeof(MultiplayerConnector).GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+				.Concat(typeof(LoadingManager).GetFields(BindingFlags.Static | BindingFlags.NonPublic).Where(f => typeof(Delegate).IsAssignableFrom(f.FieldType))))
 			{
 				if (!f.IsLiteral && !f.IsInitOnly)
 				{
