@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -95,46 +96,38 @@ namespace Weldetro.Tests
 		public void StartMenuToWorkshopWalksTheInitialLoad()
 		{
 			int started = 0, ended = 0, sceneReady = 0, uiReady = 0;
-			UnityEngine.Events.UnityAction onStarted = () => started++, onEnded = () => ended++;
-			LoadingManager.loadStarted += onStarted;
-			LoadingManager.loadEnded += onEnded;
-			try
+			using (var game = new Game())
 			{
-				using (var game = new Game())
-				{
-					StartPositionInEveryScene(new Vector3(1f, 2f, 3f));
-					game.Step(3);
-					ApplicationManager.sceneReady += (s, m) => sceneReady++;
-					game.app.OnUiReadyDelegate += i => uiReady++;
+				LoadingManager.loadStarted += () => started++;
+				LoadingManager.loadEnded += () => ended++;
+				StartPositionInEveryScene(new Vector3(1f, 2f, 3f));
+				game.Step(3);
+				ApplicationManager.sceneReady += (s, m) => sceneReady++;
+				game.app.OnUiReadyDelegate += i => uiReady++;
 
-					game.app.ClickStartMenuWorkshop();
-					game.RunUntil(() => ended > 0, 30f, "loadEnded");
-					game.Run(2f);
+				game.app.ClickStartMenuWorkshop();
+				game.RunUntil(() => ended > 0, 30f, "loadEnded");
+				game.Run(2f);
 
-					Assert.Equal("Workbench_Release", SceneManager.GetActiveScene().name);
-					Assert.Equal(ApplicationState.WELDETRO_STATE_WORK_BENCH, game.app.applicationState);
-					Assert.Contains("\"isStartWorkbench\":true", game.core.systemSettingsJson);
-					var order = new[] { "goToWorkbench", "OnLevelWasLoaded", "createModel", "setModelState", "showModel" };
-					Assert.Equal(order, game.posted.Where(order.Contains).ToArray());
-					Assert.Equal("6", Arg1(game.core.postedEvents.Single(e => e.eventName == "setModelState")));
-					Assert.Equal(6, game.core.modelState);
-					Assert.Equal("Workbench_Release", SceneryManager.instance.collisionSceneName);
-					Assert.Equal(new Vector3(1f, 2f, 3f), game.core.modelStartPosition);
-					Assert.Equal(new Vector3(1f, 2f, 3f), game.app.modelController.transform.position);
-					Assert.Equal(-5f, game.core.cameraPosition.z);
-					Assert.True(CameraManager.instance.modelResetTime > 0f);
-					Assert.True(game.app.isSceneReady);
-					Assert.Equal(1, sceneReady);
-					Assert.Equal(1, uiReady);
-					Assert.Equal(1, started);
-					Assert.Equal(1, ended);
-					Assert.Equal(LoadingManager.LoadingState.None, LoadingManager.instance.loadingState);
-				}
-			}
-			finally
-			{
-				LoadingManager.loadStarted -= onStarted;
-				LoadingManager.loadEnded -= onEnded;
+				Assert.Equal("Workbench_Release", SceneManager.GetActiveScene().name);
+				Assert.Equal(ApplicationState.WELDETRO_STATE_WORK_BENCH, game.app.applicationState);
+				Assert.Contains("\"isStartWorkbench\":true", game.core.systemSettingsJson);
+				var order = new[] { "goToWorkbench", "OnLevelWasLoaded", "createModel", "setModelState", "showModel" };
+				Assert.Equal(order, game.posted.Where(order.Contains).ToArray());
+				Assert.Equal("6", Arg1(game.core.postedEvents.Single(e => e.eventName == "setModelState")));
+				Assert.Equal(6, game.core.modelState);
+				Assert.Equal("Workbench_Release", SceneryManager.instance.collisionSceneName);
+				Assert.Equal(new Vector3(1f, 2f, 3f), game.core.modelStartPosition);
+				Assert.Equal(new Vector3(1f, 2f, 3f), game.app.modelController.transform.position);
+				Assert.Equal(-5f, game.core.cameraPosition.z);
+				Assert.True(CameraManager.instance.modelResetTime > 0f);
+				Assert.True(game.app.isSceneReady);
+				Assert.Equal(1, sceneReady);
+				Assert.Equal(1, uiReady);
+				Assert.Equal(1, started);
+				Assert.Equal(1, ended);
+				Assert.Equal(LoadingManager.LoadingState.None, LoadingManager.instance.loadingState);
+				Assert.Equal(25, Game.Get<Dictionary<string, AssetBundle>>(LoadingManager.instance, "m_ComponentAssetBundles").Count);
 			}
 		}
 
@@ -142,32 +135,24 @@ namespace Weldetro.Tests
 		public void StartMenuToCurrentSceneLoadsTheDatabaseScenery()
 		{
 			int ended = 0;
-			UnityEngine.Events.UnityAction onEnded = () => ended++;
-			LoadingManager.loadEnded += onEnded;
-			try
+			using (var game = new Game())
 			{
-				using (var game = new Game())
-				{
-					game.Sql("INSERT INTO sceneries (id, name) VALUES (3, 'Airfield')");
-					game.Sql("UPDATE sim_states SET value = '3' WHERE param = 'scene_id'");
-					game.Step(3);
+				LoadingManager.loadEnded += () => ended++;
+				game.Sql("INSERT INTO sceneries (id, name) VALUES (3, 'Airfield')");
+				game.Sql("UPDATE sim_states SET value = '3' WHERE param = 'scene_id'");
+				game.Step(3);
 
-					game.app.ClickStartMenuCurrentScene();
-					game.RunUntil(() => ended > 0, 30f, "loadEnded");
+				game.app.ClickStartMenuCurrentScene();
+				game.RunUntil(() => ended > 0, 30f, "loadEnded");
 
-					Assert.Equal("Airfield", SceneManager.GetActiveScene().name);
-					Assert.Equal(ApplicationState.WELDETRO_STATE_FLIGHT, game.app.applicationState);
-					Assert.Contains("\"isStartWorkbench\":false", game.core.systemSettingsJson);
-					Assert.Contains("\"startSceneId\":3", game.core.systemSettingsJson);
-					Assert.Equal(3, SceneryManager.instance.sceneId);
-					Assert.Equal("Airfield", SceneryManager.instance.gameStateSceneName);
-					Assert.Equal("5", Arg1(game.core.postedEvents.Single(e => e.eventName == "setModelState")));
-					Assert.Equal(5, game.core.modelState);
-				}
-			}
-			finally
-			{
-				LoadingManager.loadEnded -= onEnded;
+				Assert.Equal("Airfield", SceneManager.GetActiveScene().name);
+				Assert.Equal(ApplicationState.WELDETRO_STATE_FLIGHT, game.app.applicationState);
+				Assert.Contains("\"isStartWorkbench\":false", game.core.systemSettingsJson);
+				Assert.Contains("\"startSceneId\":3", game.core.systemSettingsJson);
+				Assert.Equal(3, SceneryManager.instance.sceneId);
+				Assert.Equal("Airfield", SceneryManager.instance.gameStateSceneName);
+				Assert.Equal("5", Arg1(game.core.postedEvents.Single(e => e.eventName == "setModelState")));
+				Assert.Equal(5, game.core.modelState);
 			}
 		}
 
