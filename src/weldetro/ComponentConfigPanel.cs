@@ -74,7 +74,7 @@ namespace weldetro
             {
                 // Matches only rows that already exist for the selected component and current
                 // model. A missing row is not inserted, so the write does nothing. The query runs
-                // asynchronously, so a read straight after may still see the old value.
+                // on the next frame, or before the next synchronous query if that comes first.
                 string query = "update attribs set value = '" + EscapeSqlValue(value) + "' where applied = '" + EscapeSqlValue(applied) + "' AND title = '" + EscapeSqlValue(title) + "' AND configured_model_id = '" + selectedMotorComponentRowId.ToString() + "' AND model_id = (select value from sim_states where param = 'model_id')";
                 applicationManager.ExecuteQueryAsync(query);
             }

@@ -198,8 +198,7 @@ namespace weldetro
                     updateAttribs(title, (value + "T"), applied);
                     updateAttribs("FlEqPinionGearTeeth", value, applied);
 
-                    // Runs after the updates so the new pinion count feeds the calculation. Those
-                    // updates are asynchronous and may not have landed yet.
+                    // Runs after the updates so the new pinion count feeds the calculation.
                     readInfo();
                     if (rpms.FlEqNitro)
                     {

@@ -60,7 +60,7 @@ namespace weldetro
 				m_PendingQueries.RemoveAt(0);
 				try
 				{
-					json.query result = ExecuteQuery(pending.sql);
+					json.query result = RunQuery(pending.sql);
 					if (pending.onResult != null)
 					{
 						pending.onResult(pending.tag, JsonUtility.ToJson(result));
@@ -217,6 +217,24 @@ namespace weldetro
 		/// name/value pair (NULL as null, numbers as invariant-culture text). Errors give null.
 		/// </summary>
 		public json.query ExecuteQuery(string sql)
+		{
+			// The writes queued by ExecuteQueryAsync run first, in order, so a read straight after a
+			// write sees it (the panels write with updateAttribs and then read back).
+			for (int i = 0; i < m_PendingQueries.Count; )
+			{
+				PendingQuery pending = m_PendingQueries[i];
+				if (pending.onResult != null)
+				{
+					i++;
+					continue;
+				}
+				m_PendingQueries.RemoveAt(i);
+				RunQuery(pending.sql);
+			}
+			return RunQuery(sql);
+		}
+
+		private json.query RunQuery(string sql)
 		{
 			try
 			{
