@@ -15,7 +15,7 @@ namespace weldetro
 		[SerializeField] private bool m_IsFullscreen = false;
 		[SerializeField] private bool m_FadeOnShow = false;
 		[SerializeField] private float m_FadeSpeed = 2.0f;
-		protected float m_MaxFadeAlpha = 1.0f;
+		protected float m_MaxFadeAlpha = 0.8f;
 
 		private bool m_IsMouseOver = false;
 		private bool m_IsShowing = false;
@@ -130,7 +130,8 @@ namespace weldetro
 
 		/// <summary>
 		/// Polls whether the mouse lies inside the dialog's RectTransform (position as centre,
-		/// sizeDelta as size) and calls OnMouseOver or OnMouseNotOver.
+		/// sizeDelta as size; max edges excluded as Rect.Contains does, so a zero-size dialog is never
+		/// under the mouse) and calls OnMouseOver or OnMouseNotOver.
 		/// </summary>
 		protected void UpdateMouseOver()
 		{
@@ -141,8 +142,8 @@ namespace weldetro
 				Vector3 centre = rectTransform.position;
 				Vector2 halfSize = rectTransform.sizeDelta * 0.5f;
 				Vector3 mouse = Input.mousePosition;
-				over = mouse.x >= centre.x - halfSize.x && mouse.x <= centre.x + halfSize.x
-					&& mouse.y >= centre.y - halfSize.y && mouse.y <= centre.y + halfSize.y;
+				over = mouse.x >= centre.x - halfSize.x && mouse.x < centre.x + halfSize.x
+					&& mouse.y >= centre.y - halfSize.y && mouse.y < centre.y + halfSize.y;
 			}
 			if (over)
 			{

@@ -296,7 +296,7 @@ namespace weldetro {
                 result = m_channel.setPosition(0, FMOD.TIMEUNIT.MS);
                 ERRCHECK(result);
 
-                m_paused = false;
+                m_paused = true;
                 m_playing = false;
 
             }
