@@ -295,7 +295,7 @@ namespace weldetro
 					{ Util.hashInt("modelWorkbenchFsm"), handleModelWorkbenchFSMEvent },
 					{ Util.hashInt("loadSceneryComplete"), HandleLoadSceneryComplete },
 					{ Util.hashInt("createDialog"), HandleCreateDialog },
-					{ Util.hashInt("settingsChanged"), (n, e) => HandleSettingsChanged(e.arg1, e.arg2) },
+					{ Util.hashInt("settingsChanged"), HandleSettingsChangedEvent },
 					{ Util.hashInt("modelReady"), (n, e) => OnModelReadyDelegate?.Invoke(0) },
 					{ Util.hashInt("modelLoading"), (n, e) => OnModelLoadingDelegate?.Invoke(0) }
 				};
@@ -308,6 +308,16 @@ namespace weldetro
 			else
 			{
 				Debug.Log("Unhandled plugin event: " + pluginEvent.type);
+			}
+		}
+
+		/// <summary>A setting the core changed: the game applies it and the dialogs show it.</summary>
+		private void HandleSettingsChangedEvent(string eventName, PluginEvent eventData)
+		{
+			HandleSettingsChanged(eventData.arg1, eventData.arg2);
+			foreach (var dialog in FindObjectsOfType<UnityDialog>())
+			{
+				dialog.HandleSettingsChanged(eventData.arg1, eventData.arg2);
 			}
 		}
 

@@ -198,7 +198,10 @@ namespace Weldetro.Tests
 				var toggle = Child(dialog.gameObject, "Switch").AddComponent<SettingsSwitch>();
 				Game.Set(toggle, "m_SettingName", "vsync");
 
-				dialog.HandleSettingsChanged("ambient", "0.5");
+				// The core's settingsChanged event reaches the dialogs shown.
+				dialog.Show();
+				game.app.PluginCallback("settingsChanged", JsonUtility.ToJson(new PluginEvent { arg1 = "ambient", arg2 = "0.5" }));
+				game.Step();
 				Assert.Equal(0.5f, near.GetValueAsFloat());
 				Assert.Equal(0.5f, deep.GetValueAsFloat());
 				Assert.Equal(0f, other.GetValueAsFloat());
