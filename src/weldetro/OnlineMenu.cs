@@ -29,8 +29,9 @@ namespace weldetro
 		}
 
 		/// <summary>
-		/// Makes the selected session current and loads its scenery; the MultiplayerConnector joins
-		/// the room once that scene is ready (joinRoomOnLevelLoad).
+		/// Makes the selected session current and flies its scenery as the start menu does (the load
+		/// that raises sceneReady); the MultiplayerConnector joins the room 10 s after that scene is
+		/// ready (joinRoomOnLevelLoad).
 		/// </summary>
 		public void ClickJoinSession()
 		{
@@ -42,7 +43,8 @@ namespace weldetro
 					applicationManager.currentSession = m_SelectedSession;
 					applicationManager.sessionId = m_SelectedSessionId;
 					applicationManager.joinRoomOnLevelLoad = true;
-					applicationManager.LoadCurrentScene(m_SelectedSession.sceneryId);
+					DatabaseManager.instance.SetCurrentSceneId(m_SelectedSession.sceneryId);
+					applicationManager.ClickStartMenuCurrentScene();
 				}
 			}
 			catch (Exception e)

@@ -187,10 +187,13 @@ public static class PhotonNetwork
 		get { return s_Player; }
 	}
 
-	/// <summary>This client is the only one in its room, so it is the master client there (and always offline).</summary>
+	/// <summary>
+	/// True offline, and in a room that this client created (its master client stays the creator);
+	/// a client that joins a room made earlier is a guest there.
+	/// </summary>
 	public static bool isMasterClient
 	{
-		get { return s_OfflineMode || s_Room != null; }
+		get { return s_OfflineMode || (s_Room != null && s_Room.m_MasterClientId == s_Player.ID); }
 	}
 
 	/// <summary>
@@ -619,6 +622,7 @@ public static class PhotonNetwork
 			s_Rooms.Add(created);
 		}
 		EnterRoom(created);
+		created.m_MasterClientId = s_Player.ID;
 		EngineLoop.Broadcast("OnCreatedRoom");
 		EngineLoop.Broadcast("OnJoinedRoom");
 	}

@@ -75,6 +75,8 @@ public class Room : RoomInfo
 	internal string[] m_PropertiesListedInLobby;
 	internal string m_LobbyName;
 	internal int m_NextActorNumber = 1;
+	/// <summary>The actor number of the player who created the room.</summary>
+	internal int m_MasterClientId;
 
 	internal Room(string name, RoomOptions options, string lobbyName) : base(name)
 	{

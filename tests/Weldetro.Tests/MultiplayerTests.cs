@@ -1,0 +1,370 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using weldetro;
+using Xunit;
+
+namespace Weldetro.Tests
+{
+	/// <summary>Photon connection, rooms, the session list, the spawner and extrapolation (in-process Photon stand-in).</summary>
+	public class MultiplayerTests
+	{
+		private static weldetro.json.session Session(string id)
+		{
+			return new weldetro.json.session { id = id, name = "My room", type = "freeflight", scenery = "Field", sceneryId = 2, canJoin = true };
+		}
+
+		/// <summary>From the start menu into the flight scene "Field" (scenery 2), until the scene is ready.</summary>
+		private static void Flight(Game game)
+		{
+			game.Step(3);
+			game.Sql("INSERT INTO sceneries (id, name) VALUES (2, 'Field')");
+			game.db.SetCurrentSceneId(2);
+			bool ready = false;
+			ApplicationManager.sceneReady += (s, m) => ready = true;
+			game.app.ClickStartMenuCurrentScene();
+			game.RunUntil(() => ready, 60f, "scene ready");
+		}
+
+		private static void Connect(Game game)
+		{
+			MultiplayerConnector.instance.Connect();
+			game.RunUntil(() => MultiplayerConnector.isLobbyReady, 5f, "lobby");
+		}
+
+		/// <summary>
+		/// A session row in the shown online menu, as the row prefab has it: its Button calls
+		/// ClickSession, and the row takes the pointer click too.
+		/// </summary>
+		private static OnlineMenuSessionItem Row(string sessionId, weldetro.json.session session)
+		{
+			var menu = UIManager.instance.onlineMenu;
+			menu.dialog.Show();
+			var row = new GameObject("Row " + sessionId).AddComponent<OnlineMenuSessionItem>();
+			row.transform.SetParent(menu.transform, false);
+			row.m_Button = row.gameObject.AddComponent<Button>();
+			row.m_Button.onClick.AddListener(row.ClickSession);
+			row.owner = menu;
+			row.sessionId = sessionId;
+			row.sceneId = session.sceneryId.ToString();
+			row.session = session;
+			return row;
+		}
+
+		private static void Click(OnlineMenuSessionItem row)
+		{
+			row.m_Button.onClick.Invoke();
+			row.OnPointerClick(new PointerEventData(null));
+		}
+
+		[Fact]
+		public void ConnectJoinsTheLobbyWithTheSavedRegionAndDisconnectClearsIt()
+		{
+			using (var game = new Game())
+			{
+				PlayerPrefs.SetInt("MultiplayerRegion", (int)CloudRegionCode.asia);
+				game.Step(3);
+				var mc = MultiplayerConnector.instance;
+
+				mc.Connect();
+				mc.Connect();
+				Assert.Single(game.log, "Connecting.");
+				Assert.Equal(CloudRegionCode.asia, PhotonNetwork.PhotonServerSettings.PreferredRegion);
+				Assert.False(MultiplayerConnector.isConnected);
+
+				game.Step(2);
+				Assert.True(MultiplayerConnector.isConnected);
+				Assert.Equal("Player", PhotonNetwork.playerName);
+				game.Step();
+				Assert.True(MultiplayerConnector.isLobbyReady);
+				Assert.True(PhotonNetwork.insideLobby);
+				Assert.Equal(new[] { "Connecting.", "Connected to server.", "Joined lobby." }, game.log.Where(l => l.EndsWith(".")));
+
+				mc.Disconnect();
+				game.Step(2);
+				Assert.Contains("Disconnected.", game.log);
+				Assert.True(MultiplayerConnector.isDisconnected);
+				Assert.False(MultiplayerConnector.isConnected);
+				Assert.False(MultiplayerConnector.isLobbyReady);
+			}
+		}
+
+		[Fact]
+		public void SessionRoomIsHostedWithANetworkPilotThenLeftJoinFailsAndDisconnects()
+		{
+			using (var game = new Game())
+			{
+				Flight(game);
+				Connect(game);
+				var avatar = game.app.modelController.modelAvatar;
+				Assert.NotNull(avatar);
+
+				game.app.currentSession = Session("room1");
+				game.app.StartCoroutine(game.app.CreateRoomOnLevelLoad());
+				game.RunUntil(() => PhotonNetwork.inRoom, 2f, "room");
+				game.Step();
+
+				// The host publishes the scenery it flies; the pilot is made through Photon and takes the avatar.
+				var room = PhotonNetwork.room;
+				Assert.Equal("room1", room.Name);
+				Assert.True(MultiplayerConnector.isHost);
+				Assert.Equal("Field", room.CustomProperties["scenery"]);
+				Assert.Equal(2, room.CustomProperties["sceneryId"]);
+				Assert.Equal(true, room.CustomProperties["canJoin"]);
+				var pilot = game.app.modelController;
+				Assert.True(pilot.isNetworkPlayer);
+				Assert.Equal(PhotonNetwork.player.ID, pilot.playerId);
+				Assert.True(pilot.GetComponent<PhotonView>().isMine);
+				Assert.Same(avatar, pilot.modelAvatar);
+				Assert.Same(pilot, avatar.modelController);
+				Assert.Equal(new[] { "joinedRoom", "createPlayerObject" }, game.posted.SkipWhile(e => e != "joinedRoom").ToArray());
+
+				var chat = ChatHandler.Instance;
+				Assert.True(chat.gameObject.activeSelf);
+				game.Run(2.8f);
+				Assert.Null(chat.channelName);
+				game.Run(0.4f);
+				Assert.Equal("room1", chat.channelName);
+
+				// A model load inside the room pauses the message queue until it ends.
+				bool ended = false;
+				LoadingManager.modelLoadEnded += () => ended = true;
+				LoadingManager.instance.SelectModelAndGoToScene(game.db.GetCurrentModelId());
+				Assert.False(PhotonNetwork.isMessageQueueRunning);
+				game.RunUntil(() => ended, 30f, "model load end");
+				Assert.True(PhotonNetwork.isMessageQueueRunning);
+				Assert.False(PhotonNetwork.networkingPeer.loadingLevelAndPausedNetwork);
+
+				PhotonNetwork.LeaveRoom();
+				game.RunUntil(() => PhotonNetwork.insideLobby, 2f, "lobby");
+				Assert.False(game.app.modelController.isNetworkPlayer);
+				Assert.Same(avatar, game.app.modelController.modelAvatar);
+				Assert.False(chat.gameObject.activeSelf);
+				Assert.Null(chat.channelName);
+				Assert.Contains("leftRoom", game.posted);
+				Assert.Contains("Left room.", game.log);
+
+				var listed = MultiplayerConnector.getSessionInfo(PhotonNetwork.GetRoomList().Single());
+				Assert.Equal(new object[] { "room1", "My room", "Field", 2, true, 0, 5 },
+					new object[] { listed.id, listed.name, listed.scenery, listed.sceneryId, listed.canJoin, listed.numCurrentPlayers, listed.numMaxPlayers });
+
+				game.app.sessionId = "unknown";
+				game.app.joinRoomOnLevelLoad = true;
+				game.app.JoinRoomLevelLoad();
+				Assert.True(MultiplayerConnector.isJoiningRoom);
+				game.Step(3);
+				Assert.Contains("Join room failed.", game.log);
+				Assert.Equal("StartMenu", SceneManager.GetActiveScene().name);
+
+				game.app.DisconnectAndLeaveRoom();
+				game.Step(2);
+				Assert.True(MultiplayerConnector.isDisconnected);
+				Assert.False(game.app.autoConnect || game.app.isOnline);
+			}
+		}
+
+		[Fact]
+		public void SessionRowSelectsOnClickAndJoinsAsGuestTenSecondsAfterTheSceneIsReady()
+		{
+			using (var game = new Game())
+			{
+				game.Step(3);
+				game.Sql("INSERT INTO sceneries (id, name) VALUES (2, 'Field')");
+				Connect(game);
+				ServerOptions.CreateRoom("room1", Session("room1"), 5);
+				game.RunUntil(() => PhotonNetwork.inRoom, 2f, "room");
+				PhotonNetwork.LeaveRoom();
+				game.RunUntil(() => PhotonNetwork.insideLobby, 2f, "lobby");
+
+				var info = PhotonNetwork.GetRoomList().Single();
+				var row = Row(info.Name, MultiplayerConnector.getSessionInfo(info));
+				var other = Row("room2", Session("room2"));
+				var menu = UIManager.instance.onlineMenu;
+
+				Click(row);
+				game.Step();
+				Assert.Equal("room1", menu.selectedSessionId);
+				Assert.Equal("2", menu.selectedSceneId);
+				Assert.Same(row.session, menu.selectedSession);
+				Assert.Equal(row.m_HighlightedColor, row.m_Button.colors.normalColor);
+				Assert.Equal(other.m_NormalColor, other.m_Button.colors.normalColor);
+				Assert.False(game.app.joinRoomOnLevelLoad);
+
+				float readyTime = -1f;
+				ApplicationManager.sceneReady += (s, m) => readyTime = Time.time;
+				game.Run(2.1f);
+				Click(row);
+				Assert.True(game.app.joinRoomOnLevelLoad);
+				Assert.Equal("room1", game.app.sessionId);
+				game.RunUntil(() => readyTime > 0f, 60f, "scene ready");
+				Assert.Equal("Field", SceneManager.GetActiveScene().name);
+				game.Run(9.9f);
+				Assert.False(PhotonNetwork.inRoom);
+				game.RunUntil(() => PhotonNetwork.inRoom, 1f, "room joined");
+				game.Step();
+
+				// A guest passes the room's session to the core instead of publishing it.
+				Assert.False(MultiplayerConnector.isHost);
+				Assert.False(MultiplayerConnector.isJoiningRoom);
+				var joined = game.core.postedEvents.Last(e => e.eventName == "onJoinRoom");
+				var session = JsonUtility.FromJson<weldetro.json.session>(JsonUtility.FromJson<PluginEvent>(joined.eventJson).arg1);
+				Assert.Equal("room1", session.id);
+				Assert.Equal("My room", session.name);
+				Assert.True(game.app.modelController.isNetworkPlayer);
+
+				Click(other);
+				game.Step();
+				Assert.Equal(row.m_NormalColor, row.m_Button.colors.normalColor);
+				Assert.Equal(other.m_HighlightedColor, other.m_Button.colors.normalColor);
+			}
+		}
+
+		[Fact]
+		public void SpawnerMakesTheTeamShipWhoseOwnerWritesItsPose()
+		{
+			using (var game = new Game())
+			{
+				game.Step(3);
+				Connect(game);
+				ServerOptions.CreateRoom("room1", Session("room1"), 5);
+				game.RunUntil(() => PhotonNetwork.inRoom, 2f, "room");
+
+				new GameObject("Spawner").AddComponent<PlayerSpawner>().CreateLocalPlayer(Team.Blue);
+				var ship = GameObject.Find("Ship(Clone)");
+				Assert.NotNull(ship);
+				var view = ship.GetComponent<PhotonView>();
+				Assert.Equal(new object[] { (int)Team.Blue }, view.instantiationData);
+				Assert.True(view.isMine);
+				var extrapolation = ship.GetComponent<ObjectExtrapolation>();
+				Assert.False(extrapolation.enabled);
+
+				ship.transform.localPosition = new Vector3(1, 2, 3);
+				ship.transform.localRotation = Quaternion.Euler(0, 30, 0);
+				var stream = new PhotonStream(true, null);
+				extrapolation.OnPhotonSerializeView(stream, new PhotonMessageInfo());
+				Assert.Equal(new object[] { ship.transform.localPosition, ship.transform.localRotation }, stream.ToArray());
+			}
+		}
+
+		/// <summary>A copy of Resources/Ship owned by another player, made at the origin, with frames of 0.5 s.</summary>
+		private static ObjectExtrapolation RemoteShip()
+		{
+			var prefab = Resources.Load<GameObject>("Ship");
+			var view = prefab.GetComponent<PhotonView>();
+			Game.Set(view, "m_OwnerId", 2);
+			var copy = Object.Instantiate(prefab);
+			Game.Set(view, "m_OwnerId", 0);
+			return copy.GetComponent<ObjectExtrapolation>();
+		}
+
+		private static void Receive(ObjectExtrapolation ship, Vector3 position, Quaternion rotation)
+		{
+			ship.OnPhotonSerializeView(new PhotonStream(false, new object[] { position, rotation }), new PhotonMessageInfo());
+		}
+
+		[Fact]
+		public void RemoteCopyMovesOnFromItsLastTwoPoses()
+		{
+			using (var game = new Game(false))
+			{
+				var ship = RemoteShip();
+				Assert.True(ship.enabled);
+				EngineLoop.Step(0.5f);
+				EngineLoop.Step(0.5f);
+				Receive(ship, new Vector3(2, 0, 0), Quaternion.identity);
+				EngineLoop.Step(0.5f);
+				EngineLoop.Step(0.5f);
+				Receive(ship, new Vector3(4, 0, 0), Quaternion.Euler(0, 10, 0));
+				Assert.Equal(new Vector3(4, 0, 0), ship.transform.position);
+
+				// 2 s after the last pose: 2 units a second more, and the 10 degree turn twice over.
+				for (int i = 0; i < 4; i++)
+				{
+					EngineLoop.Step(0.5f);
+				}
+				Assert.Equal(4f, Time.time);
+				Assert.True(Vector3.Distance(new Vector3(8, 0, 0), ship.transform.position) < 1e-4f);
+				Assert.True(Quaternion.Euler(0, 20, 0) == ship.transform.rotation);
+			}
+		}
+
+		[Fact]
+		public void OfflineModeConnectsButIsNotCountedAsConnected()
+		{
+			using (var game = new Game())
+			{
+				new GameObject("Offline").AddComponent<OfflineMode>();
+				game.Step(3);
+				Assert.True(PhotonNetwork.offlineMode);
+				Assert.True(PhotonNetwork.connected);
+				Assert.Contains("Connected to server.", game.log);
+				Assert.False(MultiplayerConnector.isConnected);
+			}
+		}
+
+		[Fact]
+		public void ReconnectConnectsAgainOnlyAfterADisconnect()
+		{
+			using (var game = new Game())
+			{
+				game.Step(3);
+				var mc = MultiplayerConnector.instance;
+				mc.Reconnect();
+				game.Step(3);
+				Assert.True(MultiplayerConnector.isDisconnected);
+				Assert.DoesNotContain("Connecting.", game.log);
+
+				Connect(game);
+				game.log.Clear();
+				mc.Reconnect();
+				game.Step(2);
+				game.RunUntil(() => MultiplayerConnector.isLobbyReady, 2f, "lobby again");
+				Assert.Equal(new[] { "Disconnected.", "Connecting.", "Connected to server.", "Joined lobby." }, game.log.Where(l => l.EndsWith(".")));
+				Assert.False(MultiplayerConnector.IsReconnecting);
+			}
+		}
+
+		[Fact]
+		public void SecondClickJoinsOnlyOnceTheTwoSecondCountdownHasRun()
+		{
+			using (var game = new Game())
+			{
+				game.Step(3);
+				game.Sql("INSERT INTO sceneries (id, name) VALUES (2, 'Field')");
+				var row = Row("room1", Session("room1"));
+				Click(row);
+				game.Run(1f);
+				Click(row);
+				game.Run(0.9f);
+				Assert.False(game.app.joinRoomOnLevelLoad);
+				game.Run(0.2f);
+				Click(row);
+				Assert.True(game.app.joinRoomOnLevelLoad);
+				Assert.Equal("room1", game.app.sessionId);
+				Assert.Same(row.session, game.app.currentSession);
+				Assert.Equal(2, game.db.GetCurrentSceneId());
+			}
+		}
+
+		[Theory]
+		[InlineData(9f, true)]
+		[InlineData(10f, false)]
+		public void RemoteCopySkipsSpeedsOfAThousandSquaredOrMore(float y, bool moves)
+		{
+			using (var game = new Game(false))
+			{
+				var ship = RemoteShip();
+				EngineLoop.Step(0.5f);
+				EngineLoop.Step(0.5f);
+				// From the origin in 1 s: the speed squared is 30² + y².
+				var pose = new Vector3(30, y, 0);
+				Receive(ship, pose, Quaternion.identity);
+				EngineLoop.Step(0.5f);
+				var expected = moves ? pose * 1.5f : pose;
+				Assert.True(Vector3.Distance(expected, ship.transform.position) < 1e-4f);
+			}
+		}
+	}
+}
