@@ -39,7 +39,6 @@ namespace UnityEngine
 		public static RuntimePlatform platform { get { return RuntimePlatform.LinuxPlayer; } }
 		public static string version { get; set; } = "1.0";
 		public static int targetFrameRate { get; set; } = -1;
-		public static bool runInBackground { get; set; }
 
 		/// <summary>Set by the host or a test: the folder holding Resources/ and StreamingAssets/.</summary>
 		public static string dataPath
@@ -49,7 +48,6 @@ namespace UnityEngine
 		}
 
 		public static string streamingAssetsPath { get { return Path.Combine(s_DataPath, "StreamingAssets"); } }
-		public static string persistentDataPath { get { return Directory.GetCurrentDirectory(); } }
 		public static string loadedLevelName { get { return SceneManagement.SceneManager.GetActiveScene().name; } }
 
 		/// <summary>True once a quit went through; the host stops stepping.</summary>
@@ -106,11 +104,7 @@ namespace UnityEngine
 		public static float time { get; private set; }
 		public static float deltaTime { get; private set; }
 		public static float smoothDeltaTime { get; private set; }
-		public static float unscaledDeltaTime { get { return deltaTime; } }
-		public static float fixedDeltaTime { get; set; } = 0.02f;
 		public static float timeSinceLevelLoad { get; private set; }
-		public static float realtimeSinceStartup { get { return time; } }
-		public static float timeScale { get; set; } = 1f;
 		public static int frameCount { get; private set; }
 
 		internal static void Advance(float dt)
@@ -134,7 +128,6 @@ namespace UnityEngine
 			smoothDeltaTime = 0f;
 			timeSinceLevelLoad = 0f;
 			frameCount = 0;
-			timeScale = 1f;
 		}
 	}
 
@@ -153,11 +146,6 @@ namespace UnityEngine
 		public static void LogError(object message)
 		{
 			Application.Log("Error: " + message, string.Empty, LogType.Error);
-		}
-
-		public static void LogFormat(string format, params object[] args)
-		{
-			Log(string.Format(format, args));
 		}
 
 		public static void LogException(Exception exception)
@@ -190,7 +178,6 @@ namespace UnityEngine
 		public static int height { get; private set; }
 		public static bool fullScreen { get; set; }
 		public static int sleepTimeout { get; set; }
-		public static float dpi { get { return 96f; } }
 
 		public static Resolution[] resolutions
 		{
@@ -203,8 +190,6 @@ namespace UnityEngine
 				};
 			}
 		}
-
-		public static Resolution currentResolution { get { return new Resolution { width = width, height = height, refreshRate = 60 }; } }
 
 		public static void SetResolution(int width, int height, bool fullscreen)
 		{
@@ -235,7 +220,6 @@ namespace UnityEngine
 		public static int maxQueuedFrames { get; set; } = 2;
 		public static int antiAliasing { get; set; }
 		public static int vSyncCount { get; set; } = 1;
-		public static float shadowDistance { get; set; } = 150f;
 
 		public static int GetQualityLevel()
 		{
@@ -254,17 +238,9 @@ namespace UnityEngine
 		ForceSoftware = 1
 	}
 
-	public enum CursorLockMode
-	{
-		None = 0,
-		Locked = 1,
-		Confined = 2
-	}
-
 	public static class Cursor
 	{
 		public static bool visible { get; set; } = true;
-		public static CursorLockMode lockState { get; set; }
 		public static Texture2D texture { get; private set; }
 		public static CursorMode mode { get; private set; }
 

@@ -28,8 +28,6 @@ namespace UnityEngine
 				return m_IsDone;
 			}
 		}
-		public float progress { get { return m_IsDone ? 1f : 0f; } }
-		public bool allowSceneActivation { get; set; } = true;
 
 		/// <summary>Raised on completion; a handler added after completion is called at once, as Unity does.</summary>
 		public event Action<AsyncOperation> completed
@@ -127,16 +125,6 @@ namespace UnityEngine
 			var request = new AssetBundleCreateRequest { m_Path = path };
 			request.CompleteNextFrame();
 			return request;
-		}
-
-		public string[] GetAllAssetNames()
-		{
-			return new List<string>(m_Entries.Keys).ToArray();
-		}
-
-		public bool Contains(string assetName)
-		{
-			return Find(assetName) != null;
 		}
 
 		public T LoadAsset<T>(string assetName) where T : Object

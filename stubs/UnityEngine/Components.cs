@@ -137,20 +137,6 @@ namespace UnityEngine
 		{
 			return layer >= 0 && layer < 32 ? s_Names[layer] ?? string.Empty : string.Empty;
 		}
-
-		public static int GetMask(params string[] layerNames)
-		{
-			int mask = 0;
-			foreach (var n in layerNames)
-			{
-				int layer = NameToLayer(n);
-				if (layer >= 0)
-				{
-					mask |= 1 << layer;
-				}
-			}
-			return mask;
-		}
 	}
 
 	public static class Physics

@@ -169,8 +169,6 @@ namespace UnityEngine
 		public T[] GetComponents<T>() { return m_GameObject.GetComponents<T>(); }
 		public T GetComponentInChildren<T>(bool includeInactive = false) { return m_GameObject.GetComponentInChildren<T>(includeInactive); }
 		public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return m_GameObject.GetComponentsInChildren<T>(includeInactive); }
-		public T GetComponentInParent<T>() { return m_GameObject.GetComponentInParent<T>(); }
-		public void SendMessage(string methodName, object value = null) { m_GameObject.SendMessage(methodName, value); }
 	}
 
 	public class Behaviour : Component
@@ -194,7 +192,6 @@ namespace UnityEngine
 			}
 		}
 
-		public bool isActiveAndEnabled { get { return m_Enabled && m_GameObject && m_GameObject.activeInHierarchy; } }
 	}
 
 	public class MonoBehaviour : Behaviour
@@ -220,11 +217,6 @@ namespace UnityEngine
 			{
 				routine.m_Done = true;
 			}
-		}
-
-		public void StopAllCoroutines()
-		{
-			EngineLoop.StopCoroutines(this);
 		}
 
 	}
@@ -423,30 +415,6 @@ namespace UnityEngine
 			}
 		}
 
-		public T GetComponentInParent<T>()
-		{
-			for (var t = m_Transform; t != null; t = t.parent)
-			{
-				var c = t.gameObject.GetComponent<T>();
-				if (c != null)
-				{
-					return c;
-				}
-			}
-			return default(T);
-		}
-
-		public void SendMessage(string methodName, object value = null)
-		{
-			foreach (var c in m_Components.ToArray())
-			{
-				if (c is MonoBehaviour mb)
-				{
-					EngineLoop.CallMessage(mb, methodName, value == null ? Array.Empty<object>() : new[] { value });
-				}
-			}
-		}
-
 		public static GameObject Find(string name)
 		{
 			foreach (var go in EngineLoop.s_GameObjects)
@@ -474,8 +442,6 @@ namespace UnityEngine
 			set { SetParent(value, true); }
 		}
 
-		public Transform root { get { return m_Parent == null ? this : m_Parent.root; } }
-		public int childCount { get { return m_Children.Count; } }
 		public Transform GetChild(int index) { return m_Children[index]; }
 
 		public Vector3 localPosition { get { return m_LocalPosition; } set { m_LocalPosition = value; } }
@@ -494,7 +460,6 @@ namespace UnityEngine
 			set { m_LocalRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value; }
 		}
 
-		public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
 		public Vector3 forward { get { return rotation * Vector3.forward; } }
 		public Vector3 up { get { return rotation * Vector3.up; } }
 		public Vector3 right { get { return rotation * Vector3.right; } }
@@ -555,18 +520,6 @@ namespace UnityEngine
 			return null;
 		}
 
-		public bool IsChildOf(Transform p)
-		{
-			for (var t = this; t != null; t = t.m_Parent)
-			{
-				if (t == p)
-				{
-					return true;
-				}
-			}
-			return false;
-		}
-
 		public IEnumerator GetEnumerator()
 		{
 			return m_Children.ToArray().GetEnumerator();
@@ -576,7 +529,6 @@ namespace UnityEngine
 	public class RectTransform : Transform
 	{
 		public Vector2 sizeDelta;
-		public Vector2 anchoredPosition;
 	}
 
 	public class ScriptableObject : Object
@@ -601,19 +553,6 @@ namespace UnityEngine
 	[AttributeUsage(AttributeTargets.Field)]
 	public sealed class SerializeField : Attribute
 	{
-	}
-
-	[AttributeUsage(AttributeTargets.Field)]
-	public sealed class HideInInspector : Attribute
-	{
-	}
-
-	[AttributeUsage(AttributeTargets.Field)]
-	public sealed class HeaderAttribute : Attribute
-	{
-		public HeaderAttribute(string header)
-		{
-		}
 	}
 
 	[AttributeUsage(AttributeTargets.Field)]

@@ -94,30 +94,6 @@ namespace UnityEngine.UI
 		}
 	}
 
-	public class Toggle : Selectable
-	{
-		public class ToggleEvent : UnityEvent<bool>
-		{
-		}
-
-		[SerializeField] private bool m_IsOn;
-
-		public ToggleEvent onValueChanged { get; } = new ToggleEvent();
-
-		public bool isOn
-		{
-			get { return m_IsOn; }
-			set
-			{
-				if (m_IsOn != value)
-				{
-					m_IsOn = value;
-					onValueChanged.Invoke(value);
-				}
-			}
-		}
-	}
-
 	public class Dropdown : Selectable
 	{
 		[Serializable]
@@ -181,25 +157,12 @@ namespace UnityEngine.UI
 			}
 		}
 
-		public void SetValueWithoutNotify(int input)
-		{
-			m_Value = Mathf.Clamp(input, 0, m_Options.Count - 1);
-			RefreshShownValue();
-		}
-
 		public void AddOptions(List<string> labels)
 		{
 			foreach (var l in labels)
 			{
 				m_Options.Add(new OptionData(l));
 			}
-			RefreshShownValue();
-		}
-
-		public void ClearOptions()
-		{
-			m_Options.Clear();
-			m_Value = 0;
 			RefreshShownValue();
 		}
 
