@@ -168,32 +168,18 @@ namespace weldetro
 		private readonly List<PendingCallback> m_PendingCallbacks = new List<PendingCallback>();
 
 		public bool isLoaded { get { return m_IsLoaded; } }
-		public bool isApplicationManagerCreated { get { return m_IsApplicationManagerCreated; } }
 		public int destroyCount { get { return m_DestroyCount; } }
-		public int runCount { get { return m_RunCount; } }
-		public int stepCount { get { return m_StepCount; } }
-		public bool lastStepFlag { get { return m_LastStepFlag; } }
-		public float lastStepDeltaTime { get { return m_LastStepDeltaTime; } }
-		public IntPtr initialiseHandle { get { return m_InitialiseHandle; } }
 		/// <summary>The system settings JSON of the last Initialise or Load.</summary>
 		public string systemSettingsJson { get { return m_SystemSettingsJson; } }
 
 		public IntPtr pluginCallback { get { return m_PluginCallback; } }
 		public IntPtr pluginCallbackRet { get { return m_PluginCallbackRet; } }
 
-		public bool useEditor { get { return m_UseEditor; } }
-		public string installFolder { get { return m_InstallFolder; } }
-		public string appDataFolder { get { return m_AppDataFolder; } }
-		public string flightEquationsFolder { get { return m_FlightEquationsFolder; } }
-		public string tempDataFolder { get { return m_TempDataFolder; } }
 		public string userDataFolder { get { return m_UserDataFolder; } }
 		public string streamingFolder { get { return m_StreamingFolder; } }
 		public string availableResolutionsJson { get { return m_AvailableResolutionsJson; } }
 		public string modelCollisionMatrixJson { get { return m_ModelCollisionMatrixJson; } }
-		public bool enableKeyboard { get { return m_EnableKeyboard; } }
-		public bool enableMouse { get { return m_EnableMouse; } }
 		public bool enableDebugDisplay { get { return m_EnableDebugDisplay; } }
-		public bool loadComplete { get { return m_LoadComplete; } }
 		/// <summary>Key codes by number; the name is null for numbers without a KeyCode.</summary>
 		public Dictionary<int, string> keyCodes { get { return m_KeyCodes; } }
 		/// <summary>Settings forwarded with SetSystemSetting, last value per name.</summary>
@@ -201,16 +187,13 @@ namespace weldetro
 
 		/// <summary>The start pose as given (Unity frame).</summary>
 		public Vector3 modelStartPosition { get { return m_ModelStartPosition; } }
-		public Quaternion modelStartOrientation { get { return m_ModelStartOrientation; } }
 		public WeldetroVec cameraPosition { get { return m_CameraPosition; } }
 		public WeldetroNetworkState networkState { get { return m_NetworkState; } }
 		public Dictionary<int, KinematicTransform> kinematicTransforms { get { return m_KinematicTransforms; } }
 		/// <summary>Collisions added and not yet removed.</summary>
 		public List<WeldetroCollision> collisions { get { return m_Collisions; } }
-		public List<WeldetroCollision> removedCollisions { get { return m_RemovedCollisions; } }
 
 		public int applicationState { get { return m_ApplicationState; } }
-		public bool hasModel { get { return m_HasModel; } }
 		public int modelState { get { return m_State.modelData.modelState; } }
 		public int modelSubState { get { return m_State.modelData.modelSubState; } }
 		/// <summary>The state reported by GetCurrentState (a copy; set it back to change it).</summary>
@@ -228,8 +211,6 @@ namespace weldetro
 		}
 		/// <summary>What GetWeldetroRigidBodiesData returns.</summary>
 		public List<WeldetroRigidBodyData> rigidBodies { get { return m_RigidBodies; } }
-		/// <summary>What GetNumModelTransforms/GetModelTransform return (model 0).</summary>
-		public List<WeldetroObjectTransform> modelTransforms { get { return m_ModelTransforms; } }
 
 		/// <summary>Every PostPluginEvent, in order.</summary>
 		public List<EventRecord> postedEvents { get { return m_PostedEvents; } }
@@ -237,7 +218,6 @@ namespace weldetro
 		public List<EventRecord> callbacks { get { return m_Callbacks; } }
 		/// <summary>Every KeyPressed/KeyReleased/Mouse* call, in order.</summary>
 		public List<InputRecord> inputRecords { get { return m_InputRecords; } }
-		public int pendingCallbackCount { get { return m_PendingCallbacks.Count; } }
 
 		private static WeldetroState NewState()
 		{
