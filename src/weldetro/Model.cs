@@ -42,9 +42,7 @@ namespace weldetro
 		public bool isNetworkAvatar;
 		public int modelId;
 
-		private readonly List<WeldetroModelComponentData> m_ComponentDataByClass = new List<WeldetroModelComponentData>();
-		private int m_ComponentDataFrame = -1;
-		private int m_NextComponentIndex;
+		private readonly Dictionary<int, WeldetroModelComponentData> m_ComponentDataByClass = new Dictionary<int, WeldetroModelComponentData>();
 		private bool m_IsInitialised;
 
 		public ModelSetupData referenceModelSetupData
@@ -58,11 +56,8 @@ namespace weldetro
 			get { return m_ReferenceModelSetupData ? m_ReferenceModelSetupData.referenceId : 0; }
 		}
 
-		/// <summary>
-		/// The component data last copied from the core. The core's component struct carries no id,
-		/// so an entry's place in the core's array (its arrival order within a frame) stands for it.
-		/// </summary>
-		public List<WeldetroModelComponentData> componentDataByClass
+		/// <summary>The component data last copied from the core, by component id.</summary>
+		public Dictionary<int, WeldetroModelComponentData> componentDataByClass
 		{
 			get { return m_ComponentDataByClass; }
 		}
@@ -82,27 +77,10 @@ namespace weldetro
 			}
 		}
 
-		/// <summary>
-		/// Stores one component's data. The first call of a frame starts again at index 0, so each
-		/// frame's entries overwrite the previous frame's ones in place instead of piling up.
-		/// </summary>
+		/// <summary>Stores one component's data over what its id held.</summary>
 		public void SetComponentDataById(ref WeldetroModelComponentData data)
 		{
-			if (m_ComponentDataFrame != Time.frameCount)
-			{
-				m_ComponentDataFrame = Time.frameCount;
-				m_NextComponentIndex = 0;
-			}
-
-			if (m_NextComponentIndex < m_ComponentDataByClass.Count)
-			{
-				m_ComponentDataByClass[m_NextComponentIndex] = data;
-			}
-			else
-			{
-				m_ComponentDataByClass.Add(data);
-			}
-			m_NextComponentIndex++;
+			m_ComponentDataByClass[data.id] = data;
 		}
 
 		/// <summary>

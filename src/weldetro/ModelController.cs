@@ -25,9 +25,7 @@ namespace weldetro
 		private Vector3 m_LinearVelocity = Vector3.zero;
 		private Vector3 m_AngularVelocity = Vector3.zero;
 		private float m_LastResetTime;
-		private readonly List<WeldetroObjectTransform> m_ComponentTransforms = new List<WeldetroObjectTransform>();
-		private int m_ComponentTransformFrame = -1;
-		private int m_NextComponentTransformIndex;
+		private readonly Dictionary<int, WeldetroObjectTransform> m_ComponentTransforms = new Dictionary<int, WeldetroObjectTransform>();
 		private WeldetroTypes.EShadows m_ShadowQuality = WeldetroTypes.EShadows.E_SHADOWS_OFF;
 
 		/// <summary>Every live controller, in the order they woke. Destroyed ones leave in OnDestroy.</summary>
@@ -88,12 +86,6 @@ namespace weldetro
 		{
 			get { return m_AngularVelocity; }
 			set { m_AngularVelocity = value; }
-		}
-
-		/// <summary>Part poses from the core, one per part in the core's order (the struct has no id).</summary>
-		public List<WeldetroObjectTransform> componentTransforms
-		{
-			get { return m_ComponentTransforms; }
 		}
 
 		/// <summary>The shadow quality SetupQuality last applied.</summary>
@@ -196,27 +188,10 @@ namespace weldetro
 			transform.rotation = new Quaternion(-v.x, -v.y, v.z, v.w);
 		}
 
-		/// <summary>
-		/// Stores one part pose. The struct carries no index, so the calls of one frame (made in the
-		/// core's part order) overwrite the previous frame's entries from index 0 on.
-		/// </summary>
+		/// <summary>Keeps the latest pose of each part.</summary>
 		public void SetComponentTransform(WeldetroObjectTransform t)
 		{
-			if (m_ComponentTransformFrame != Time.frameCount)
-			{
-				m_ComponentTransformFrame = Time.frameCount;
-				m_NextComponentTransformIndex = 0;
-			}
-
-			if (m_NextComponentTransformIndex < m_ComponentTransforms.Count)
-			{
-				m_ComponentTransforms[m_NextComponentTransformIndex] = t;
-			}
-			else
-			{
-				m_ComponentTransforms.Add(t);
-			}
-			m_NextComponentTransformIndex++;
+			m_ComponentTransforms[t.id] = t;
 		}
 
 		public void FixedUpdateModelController()

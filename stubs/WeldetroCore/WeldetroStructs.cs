@@ -79,6 +79,7 @@ namespace weldetro
 
 	public struct WeldetroModelComponentData
 	{
+		public int id;
 	}
 
 	public struct WeldetroModelComponentsData
@@ -89,6 +90,7 @@ namespace weldetro
 
 	public struct WeldetroObjectTransform
 	{
+		public int id;
 	}
 
 	public struct WeldetroActorData

@@ -183,7 +183,7 @@ namespace Weldetro.Tests
 				var avatar = new GameObject("Avatar").AddComponent<Model>();
 				game.app.modelController.modelAvatar = avatar;
 
-				avatar.componentDataByClass.Add(new WeldetroModelComponentData());
+				avatar.componentDataByClass[3] = new WeldetroModelComponentData { id = 3 };
 				game.app.applicationState = ApplicationState.WELDETRO_STATE_FLIGHT;
 				Game.Call(game.app, "UpdateWeldetroComponentData");
 				Assert.Single(avatar.componentDataByClass);
