@@ -162,15 +162,22 @@ namespace weldetro
 			}
 		}
 
+		/// <summary>A command for the SQL with the parameters bound as $p0, $p1, ...</summary>
+		private static SqliteCommand CreateCommand(SqliteConnection db, string sql, object[] parameters)
+		{
+			var command = db.CreateCommand();
+			command.CommandText = sql;
+			for (int i = 0; i < parameters.Length; i++)
+			{
+				command.Parameters.AddWithValue("$p" + i, parameters[i] ?? DBNull.Value);
+			}
+			return command;
+		}
+
 		private static object ExecuteScalar(SqliteConnection db, string sql, params object[] parameters)
 		{
-			using (var command = db.CreateCommand())
+			using (var command = CreateCommand(db, sql, parameters))
 			{
-				command.CommandText = sql;
-				for (int i = 0; i < parameters.Length; i++)
-				{
-					command.Parameters.AddWithValue("$p" + i, parameters[i] ?? DBNull.Value);
-				}
 				object value = command.ExecuteScalar();
 				return value is DBNull ? null : value;
 			}
@@ -178,14 +185,23 @@ namespace weldetro
 
 		private static void ExecuteNonQuery(SqliteConnection db, string sql, params object[] parameters)
 		{
-			using (var command = db.CreateCommand())
+			using (var command = CreateCommand(db, sql, parameters))
 			{
-				command.CommandText = sql;
-				for (int i = 0; i < parameters.Length; i++)
-				{
-					command.Parameters.AddWithValue("$p" + i, parameters[i] ?? DBNull.Value);
-				}
 				command.ExecuteNonQuery();
+			}
+		}
+
+		/// <summary>The first value the SQL gives on this database; null when there is none or it fails (logged).</summary>
+		private object Scalar(string sql, params object[] parameters)
+		{
+			try
+			{
+				return ExecuteScalar(connection, sql, parameters);
+			}
+			catch (Exception e)
+			{
+				Debug.LogException(e);
+				return null;
 			}
 		}
 
@@ -367,16 +383,7 @@ namespace weldetro
 		/// <summary>The setting's value, or defaultValue when it is missing or NULL.</summary>
 		public string GetSetting(string name, string defaultValue)
 		{
-			try
-			{
-				string value = ValueAsText(ExecuteScalar(connection, "SELECT value FROM settings WHERE param = $p0", name));
-				return value ?? defaultValue;
-			}
-			catch (Exception e)
-			{
-				Debug.LogException(e);
-				return defaultValue;
-			}
+			return ValueAsText(Scalar("SELECT value FROM settings WHERE param = $p0", name)) ?? defaultValue;
 		}
 
 		public bool GetSettingAsBool(string name)
@@ -407,67 +414,29 @@ namespace weldetro
 		/// <summary>Inserts the setting or updates its value.</summary>
 		public void SetSetting(string name, string value)
 		{
-			try
-			{
-				ExecuteNonQuery(connection, "INSERT INTO settings (param, value) VALUES ($p0, $p1) ON CONFLICT(param) DO UPDATE SET value = excluded.value", name, value);
-			}
-			catch (Exception e)
-			{
-				Debug.LogException(e);
-			}
+			ExecuteQueryDML("INSERT INTO settings (param, value) VALUES ($p0, $p1) ON CONFLICT(param) DO UPDATE SET value = excluded.value", name, value);
 		}
 
 		public bool HasSetting(string name)
 		{
-			try
-			{
-				return ExecuteScalar(connection, "SELECT 1 FROM settings WHERE param = $p0", name) != null;
-			}
-			catch (Exception e)
-			{
-				Debug.LogException(e);
-				return false;
-			}
+			return Scalar("SELECT 1 FROM settings WHERE param = $p0", name) != null;
 		}
 
 		/// <summary>The current scene id from sim_states; 0 when unset.</summary>
 		public int GetCurrentSceneId()
 		{
-			try
-			{
-				return ValueAsInt(ExecuteScalar(connection, "SELECT value FROM sim_states WHERE param = 'scene_id'"));
-			}
-			catch (Exception e)
-			{
-				Debug.LogException(e);
-				return 0;
-			}
+			return ValueAsInt(Scalar("SELECT value FROM sim_states WHERE param = 'scene_id'"));
 		}
 
 		/// <summary>The current model id from sim_states; 0 when unset.</summary>
 		public int GetCurrentModelId()
 		{
-			try
-			{
-				return ValueAsInt(ExecuteScalar(connection, "SELECT value FROM sim_states WHERE param = 'model_id'"));
-			}
-			catch (Exception e)
-			{
-				Debug.LogException(e);
-				return 0;
-			}
+			return ValueAsInt(Scalar("SELECT value FROM sim_states WHERE param = 'model_id'"));
 		}
 
 		public void SetCurrentSceneId(int id)
 		{
-			try
-			{
-				ExecuteNonQuery(connection, "INSERT INTO sim_states (param, value) VALUES ('scene_id', $p0) ON CONFLICT(param) DO UPDATE SET value = excluded.value", id);
-			}
-			catch (Exception e)
-			{
-				Debug.LogException(e);
-			}
+			ExecuteQueryDML("INSERT INTO sim_states (param, value) VALUES ('scene_id', $p0) ON CONFLICT(param) DO UPDATE SET value = excluded.value", id);
 		}
 
 		/// <summary>Name of the scenery row of the current scene id; empty when unset or unknown.</summary>
@@ -479,15 +448,7 @@ namespace weldetro
 		/// <summary>Name of the scenery row with this id; empty when there is none.</summary>
 		public string GetSceneNameFromId(int sceneId)
 		{
-			try
-			{
-				return ValueAsText(ExecuteScalar(connection, "SELECT name FROM sceneries WHERE id = $p0", sceneId)) ?? string.Empty;
-			}
-			catch (Exception e)
-			{
-				Debug.LogException(e);
-				return string.Empty;
-			}
+			return ValueAsText(Scalar("SELECT name FROM sceneries WHERE id = $p0", sceneId)) ?? string.Empty;
 		}
 
 		/// <summary>Resource of the current user model; empty when there is none.</summary>
@@ -499,29 +460,13 @@ namespace weldetro
 		/// <summary>Resource path of a user model (its file name is the bundle name); empty when there is none.</summary>
 		public string GetModelResource(int id)
 		{
-			try
-			{
-				return ValueAsText(ExecuteScalar(connection, "SELECT resource FROM models WHERE id = $p0", id)) ?? string.Empty;
-			}
-			catch (Exception e)
-			{
-				Debug.LogException(e);
-				return string.Empty;
-			}
+			return ValueAsText(Scalar("SELECT resource FROM models WHERE id = $p0", id)) ?? string.Empty;
 		}
 
 		/// <summary>Resource path of a reference model in refdb; empty when there is none.</summary>
 		public string GetReferenceModelResource(int id)
 		{
-			try
-			{
-				return ValueAsText(ExecuteScalar(connection, "SELECT resource FROM refdb.models WHERE id = $p0", id)) ?? string.Empty;
-			}
-			catch (Exception e)
-			{
-				Debug.LogException(e);
-				return string.Empty;
-			}
+			return ValueAsText(Scalar("SELECT resource FROM refdb.models WHERE id = $p0", id)) ?? string.Empty;
 		}
 	}
 }
