@@ -4,6 +4,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using weldetro;
 using Xunit;
+using static Host.MainScene;
 
 namespace Weldetro.Tests
 {
@@ -35,23 +36,16 @@ namespace Weldetro.Tests
 			return Util.GetFieldValue(q.rows.FirstOrDefault(), "value");
 		}
 
-		private static GameObject Child(Component parent, string name)
-		{
-			var go = new GameObject(name);
-			go.transform.SetParent(parent.transform, false);
-			return go;
-		}
-
 		private static T Panel<T>() where T : Component
 		{
-			var go = Child(UIManager.instance.componentConfig, typeof(T).Name);
+			var go = Child(UIManager.instance.componentConfig.gameObject, typeof(T).Name);
 			go.SetActive(false);
 			return go.AddComponent<T>();
 		}
 
 		private static Dropdown Dropdown(Component panel, string field, params string[] options)
 		{
-			var d = Child(panel, field).AddComponent<Dropdown>();
+			var d = Child(panel.gameObject, field).AddComponent<Dropdown>();
 			d.AddOptions(options.ToList());
 			Game.Set(panel, field, d);
 			return d;
@@ -59,8 +53,8 @@ namespace Weldetro.Tests
 
 		private static SettingsSlider Slider(Component panel, string field, float min, float max)
 		{
-			var s = Child(panel, field).AddComponent<SettingsSlider>();
-			var ui = Child(s, "Slider").AddComponent<UnityEngine.UI.Slider>();
+			var s = Child(panel.gameObject, field).AddComponent<SettingsSlider>();
+			var ui = Child(s.gameObject, "Slider").AddComponent<UnityEngine.UI.Slider>();
 			ui.maxValue = max;
 			ui.minValue = min;
 			Game.Set(panel, field, s);
@@ -119,11 +113,11 @@ namespace Weldetro.Tests
 			g.rpm0 = Slider(g.panel, "m_GovernorRpmSlider0", 0, 5000);
 			g.rpm1 = Slider(g.panel, "m_GovernorRpmSlider1", 0, 5000);
 			g.rpm2 = Slider(g.panel, "m_GovernorRpmSlider2", 0, 5000);
-			g.normal = Child(g.panel, "Normal").AddComponent<SettingsSwitch>();
+			g.normal = Child(g.panel.gameObject, "Normal").AddComponent<SettingsSwitch>();
 			Game.Set(g.panel, "m_NormalSwitch", g.normal);
-			g.normalPanel = Child(g.panel, "NormalPanel");
+			g.normalPanel = Child(g.panel.gameObject, "NormalPanel");
 			Game.Set(g.panel, "m_NormalPanel", g.normalPanel);
-			Game.Set(g.panel, "m_RpmPanel", Child(g.panel, "RpmPanel"));
+			Game.Set(g.panel, "m_RpmPanel", Child(g.panel.gameObject, "RpmPanel"));
 			g.mode.onValueChanged.AddListener(g.panel.OnGovernorModeChanged);
 			foreach (var s in new[] { g.rpm, g.rpm0, g.rpm1, g.rpm2 }) s.valueChanged += v => g.panel.OnGovernorRpmChanged();
 			g.normal.valueChanged += v => g.panel.OnNormalSwitchChanged();
@@ -214,10 +208,10 @@ namespace Weldetro.Tests
 			using (var game = Open(12))
 			{
 				var panel = Panel<ComponentConfigMainBlades>();
-				var edit = Child(panel, "EditPanel");
+				var edit = Child(panel.gameObject, "EditPanel");
 				Game.Set(panel, "m_EditPanel", edit);
-				var gauge = Child(panel, "Gauge").AddComponent<Button>();
-				var text = Child(panel, "TextGauge").AddComponent<Button>();
+				var gauge = Child(panel.gameObject, "Gauge").AddComponent<Button>();
+				var text = Child(panel.gameObject, "TextGauge").AddComponent<Button>();
 				gauge.onClick.AddListener(panel.OnClickShowPitchGauge);
 				text.onClick.AddListener(panel.OnClickShowTextPitchGauge);
 				Enable(game, panel);
@@ -275,7 +269,7 @@ namespace Weldetro.Tests
 			using (var game = Open(13))
 			{
 				var info = UIManager.instance.componentConfig.componentInfo;
-				var infoText = Child(info, "Text").AddComponent<Text>();
+				var infoText = Child(info.gameObject, "Text").AddComponent<Text>();
 				Game.Set(info, "m_InformationText", infoText);
 				var teeth = MakePinion(game, false);
 				Assert.Equal(new[] { "10", "11", "12", "13", "14" }, teeth.options.Select(o => o.text));
@@ -366,7 +360,7 @@ namespace Weldetro.Tests
 				Attrib(game, 16, "Colour", "Red", 7, "false");
 				Attrib(game, 17, "Model", "Other");
 				var info = Panel<ComponentInfo>();
-				var text = Child(info, "Text").AddComponent<Text>();
+				var text = Child(info.gameObject, "Text").AddComponent<Text>();
 				Game.Set(info, "m_InformationText", text);
 				var motor = Panel<ComponentConfigMotor>();
 				var fuselage = Panel<ComponentConfigFuselage>();

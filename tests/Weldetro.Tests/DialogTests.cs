@@ -6,6 +6,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using weldetro;
 using Xunit;
+using static Host.MainScene;
 
 namespace Weldetro.Tests
 {
@@ -20,13 +21,6 @@ namespace Weldetro.Tests
 			Game.Set(dialog, "m_FadeImage", fade);
 			Game.Set(dialog, "m_MainPanel", panel);
 			return dialog;
-		}
-
-		private static GameObject Child(GameObject parent, string name)
-		{
-			var go = new GameObject(name);
-			go.transform.SetParent(parent.transform, false);
-			return go;
 		}
 
 		/// <summary>The visible flags of the displayDialog events the core received, and "close:arg1" for closeDialog.</summary>

@@ -6,6 +6,7 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using weldetro;
 using Xunit;
+using static Host.MainScene;
 
 namespace Weldetro.Tests
 {
@@ -65,13 +66,6 @@ namespace Weldetro.Tests
 		private static PluginManager.EventRecord[] Events(Game game, string name)
 		{
 			return game.core.postedEvents.Where(e => e.eventName == name).ToArray();
-		}
-
-		private static GameObject Child(GameObject parent, string name)
-		{
-			var go = new GameObject(name);
-			go.transform.SetParent(parent.transform, false);
-			return go;
 		}
 
 		private static SettingsSlider Slider(GameObject parent, string data)
