@@ -114,13 +114,7 @@ namespace weldetro
 		}
 
 		private bool m_IsLoaded;
-		private bool m_IsApplicationManagerCreated;
 		private int m_DestroyCount;
-		private int m_RunCount;
-		private int m_StepCount;
-		private bool m_LastStepFlag;
-		private float m_LastStepDeltaTime;
-		private IntPtr m_InitialiseHandle;
 		private string m_SystemSettingsJson;
 
 		private IntPtr m_PluginCallback;
@@ -130,19 +124,11 @@ namespace weldetro
 		private Delegate m_Callback;
 		private Delegate m_CallbackRet;
 
-		private bool m_UseEditor;
-		private string m_InstallFolder;
-		private string m_AppDataFolder;
-		private string m_FlightEquationsFolder;
-		private string m_TempDataFolder;
 		private string m_UserDataFolder;
 		private string m_StreamingFolder;
 		private string m_AvailableResolutionsJson;
 		private string m_ModelCollisionMatrixJson;
-		private bool m_EnableKeyboard;
-		private bool m_EnableMouse;
 		private bool m_EnableDebugDisplay;
-		private bool m_LoadComplete;
 		private readonly Dictionary<int, string> m_KeyCodes = new Dictionary<int, string>();
 		private readonly Dictionary<string, string> m_SystemSettings = new Dictionary<string, string>();
 
@@ -152,7 +138,6 @@ namespace weldetro
 		private WeldetroNetworkState m_NetworkState;
 		private readonly Dictionary<int, KinematicTransform> m_KinematicTransforms = new Dictionary<int, KinematicTransform>();
 		private readonly List<WeldetroCollision> m_Collisions = new List<WeldetroCollision>();
-		private readonly List<WeldetroCollision> m_RemovedCollisions = new List<WeldetroCollision>();
 
 		private int m_ApplicationState = APP_STATE_NONE;
 		private bool m_HasModel;
@@ -231,17 +216,14 @@ namespace weldetro
 
 		public void CreateApplicationManager()
 		{
-			m_IsApplicationManagerCreated = true;
 		}
 
 		public void DestroyApplicationManager()
 		{
-			m_IsApplicationManagerCreated = false;
 		}
 
 		public void Initialise(IntPtr handle, string systemSettingsJson)
 		{
-			m_InitialiseHandle = handle;
 			m_SystemSettingsJson = systemSettingsJson;
 			m_IsLoaded = true;
 			SetApplicationState(APP_STATE_START_MENU);
@@ -284,14 +266,10 @@ namespace weldetro
 
 		public void Run()
 		{
-			m_RunCount++;
 		}
 
 		public bool Step(bool flag, float deltaTime)
 		{
-			m_StepCount++;
-			m_LastStepFlag = flag;
-			m_LastStepDeltaTime = deltaTime;
 			return m_IsLoaded;
 		}
 
@@ -500,19 +478,19 @@ namespace weldetro
 
 		// ---- what it is told ----
 
-		public void SetUseEditor(bool useEditor) { m_UseEditor = useEditor; }
-		public void SetInstallFolder(string path) { m_InstallFolder = path; }
-		public void SetAppDataFolder(string path) { m_AppDataFolder = path; }
-		public void SetFlightEquationsFolder(string path) { m_FlightEquationsFolder = path; }
-		public void SetTempDataFolder(string path) { m_TempDataFolder = path; }
+		public void SetUseEditor(bool useEditor) { }
+		public void SetInstallFolder(string path) { }
+		public void SetAppDataFolder(string path) { }
+		public void SetFlightEquationsFolder(string path) { }
+		public void SetTempDataFolder(string path) { }
 		public void SetUserDataFolder(string path) { m_UserDataFolder = path; }
 		public void SetStreamingFolder(string path) { m_StreamingFolder = path; }
 		public void SetAvailableResolutionsJSON(string json) { m_AvailableResolutionsJson = json; }
 		public void SetModelCollisionMatrixJSON(string json) { m_ModelCollisionMatrixJson = json; }
-		public void SetEnableKeyboard(bool enable) { m_EnableKeyboard = enable; }
-		public void SetEnableMouse(bool enable) { m_EnableMouse = enable; }
+		public void SetEnableKeyboard(bool enable) { }
+		public void SetEnableMouse(bool enable) { }
 		public void SetEnableDebugDisplay(bool enable) { m_EnableDebugDisplay = enable; }
-		public void SetLoadComplete(bool complete) { m_LoadComplete = complete; }
+		public void SetLoadComplete(bool complete) { }
 		public void SetKeycode(string keyName, int keyCode) { m_KeyCodes[keyCode] = keyName; }
 
 		public void SetSystemSetting(string name, string value)
@@ -548,7 +526,6 @@ namespace weldetro
 		/// <summary>Removes the matching record (same fields, else the first with the same id).</summary>
 		public void RemoveWeldetroCollision(WeldetroCollision c)
 		{
-			m_RemovedCollisions.Add(c);
 			int index = m_Collisions.IndexOf(c);
 			if (index < 0)
 				index = m_Collisions.FindIndex(x => x.id == c.id);
