@@ -683,6 +683,7 @@ namespace weldetro
 
 				if(MultiplayerConnector.inRoom)
 				{
+					UpdateCurrentRoomState();
 					StartCoroutine(JoinChatCo());
 				}
 
@@ -819,6 +820,11 @@ namespace weldetro
 
             UpdateWeldetroState();
 
+			if (pluginManager.isLoaded && m_EnableDLL && m_IsInitialised)
+			{
+				UpdateWeldetroRigidBodyData();
+			}
+
 			UpdateDebugDisplay();
 		}
 		
@@ -938,14 +944,19 @@ namespace weldetro
 				nextRefreshSessionListTime < Time.time)
 			{
 				var multiplayer = new weldetro.json.multiplayer();
-				// The sessions built here go into a local object that is dropped at the end of the
-				// block. Room-list polling is limited to once every 3 s.
+				// The sessions built here are handed to the online menu. Room-list polling is
+				// limited to once every 3 s.
 				var roomList = new List<RoomInfo>(PhotonNetwork.GetRoomList());
 				for (int i = 0; i < roomList.Count; ++i)
 				{
 					var roomInfo = roomList[i];
 					var sessionInfo = MultiplayerConnector.getSessionInfo(roomInfo);
 					multiplayer.session.Add(sessionInfo);
+				}
+				var uiManager = UIManager.instance;
+				if (uiManager && uiManager.onlineMenu)
+				{
+					uiManager.onlineMenu.UpdateSessionList(multiplayer);
 				}
 				nextRefreshSessionListTime = Time.time + 3.0f;
 			}

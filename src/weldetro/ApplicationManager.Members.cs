@@ -179,6 +179,7 @@ namespace weldetro
 		public Vector2I prevMousePosition { get; set; }
 		public string playerName { get; set; }
 		public bool joinRoomOnLevelLoad { get { return m_JoinRoomOnLevelLoad; } set { m_JoinRoomOnLevelLoad = value; } }
+		public bool createRoomOnLevelLoad { get { return m_CreateRoomOnLevelLoad; } set { m_CreateRoomOnLevelLoad = value; } }
 		public session currentSession { get { return m_CurrentSession; } set { m_CurrentSession = value; } }
 		public string[] flybarlessOptions { get { return m_FlybarlessOptions; } }
 
@@ -249,14 +250,24 @@ namespace weldetro
 			}
 		}
 
-		/// <summary>The core asks for a value: "getSetting" answers the stored setting named by the argument.</summary>
+		/// <summary>
+		/// The core asks for a value: "getSetting" answers the stored setting named by the argument;
+		/// "getModelResource" the resource of a user model (empty argument: the current model) and
+		/// "getReferenceModelResource" that of a reference model.
+		/// </summary>
 		public string PluginCallbackRet(string name, string argument)
 		{
 			try
 			{
-				if (name == "getSetting")
+				var db = DatabaseManager.instance;
+				switch (name)
 				{
-					return DatabaseManager.instance.GetSetting(argument, string.Empty);
+					case "getSetting":
+						return db.GetSetting(argument, string.Empty);
+					case "getModelResource":
+						return string.IsNullOrEmpty(argument) ? db.GetCurrentModelResource() : db.GetModelResource(int.Parse(argument));
+					case "getReferenceModelResource":
+						return db.GetReferenceModelResource(int.Parse(argument));
 				}
 			}
 			catch (Exception e)
@@ -296,6 +307,7 @@ namespace weldetro
 					{ Util.hashInt("loadSceneryComplete"), HandleLoadSceneryComplete },
 					{ Util.hashInt("createDialog"), HandleCreateDialog },
 					{ Util.hashInt("settingsChanged"), HandleSettingsChangedEvent },
+					{ Util.hashInt("loadModel"), (n, e) => LoadingManager.instance.LoadModel(e.arg1) },
 					{ Util.hashInt("modelReady"), (n, e) => OnModelReadyDelegate?.Invoke(0) },
 					{ Util.hashInt("modelLoading"), (n, e) => OnModelLoadingDelegate?.Invoke(0) }
 				};

@@ -452,7 +452,9 @@ namespace weldetro
 				cameraStartPosition = startObject.transform.position;
 			}
 				
+			SceneryManager.instance.sceneId = currentSceneryDataId;
 			SceneryManager.instance.LoadSceneryByNameAsync (currentLevel);
+			LoadingManager.instance.sceneLoadingState = LoadingManager.SceneLoadingState.Start;
 			currentSceneryData.id = currentSceneryDataId;
                 currentSceneryData.name = data.sceneName;
 			} catch (Exception ex) {

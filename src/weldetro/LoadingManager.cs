@@ -1149,7 +1149,7 @@ namespace weldetro
                     case ReloadingState.SceneLoad:
                     {
                         // The workbench reloads its own scene. Every other application state loads
-                        // scenery by selectedSceneName; selectedSceneId is not used here.
+                        // scenery by selectedSceneName, under selectedSceneId.
                         switch (applicationManager.applicationState)
                         {
                             case ApplicationState.WELDETRO_STATE_WORK_BENCH:
@@ -1157,6 +1157,7 @@ namespace weldetro
                                 break;
                             default:
                                 SceneryManager sceneryManager = SceneryManager.instance;
+                                sceneryManager.sceneId = selectedSceneId;
                                 sceneryManager.LoadSceneryByNameAsync(selectedSceneName);
                                 break;
                         }

@@ -12,6 +12,7 @@ namespace weldetro
 	/// from its own Update on the engine's next frame, never inside the call that caused them.
 	/// Application states: NONE 0, START_MENU 1, WORK_BENCH 2, FLIGHT 3, PLAYBACK 4.
 	/// Model states: NONE 0, FLIGHT 5, WORKBENCH 6; sub-state NORMAL 0.
+	/// A model it takes is handed back as loadModel with the resource the managed side names for it.
 	/// </summary>
 	public class PluginManager : MonoBehaviour
 	{
@@ -141,6 +142,7 @@ namespace weldetro
 
 		private int m_ApplicationState = APP_STATE_NONE;
 		private bool m_HasModel;
+		private string m_ModelResource;
 		private WeldetroState m_State = NewState();
 
 		private WeldetroDebugData m_DebugData;
@@ -385,6 +387,7 @@ namespace weldetro
 		private void ClearModel()
 		{
 			m_HasModel = false;
+			m_ModelResource = null;
 			m_State.modelData = NewState().modelData;
 		}
 
@@ -423,6 +426,10 @@ namespace weldetro
 						SetApplicationState(APP_STATE_FLIGHT);
 						break;
 					case "createModel":
+						if (m_ModelResource != null)
+							QueueCallback("loadModel", m_ModelResource);
+						else
+							TakeModel("getModelResource", string.Empty);
 						m_HasModel = true;
 						m_State.modelData.isReady = 1;
 						PlaceModelAtStart();
@@ -439,12 +446,30 @@ namespace weldetro
 					case "showModel":
 						m_State.modelData.isVisible = 1;
 						break;
+					case "selectModel":
+						var selected = JsonUtility.FromJson<CoreEvent>(eventJson);
+						TakeModel(selected.arg2 == "true" ? "getReferenceModelResource" : "getModelResource", selected.arg1);
+						break;
+					case "addModel":
+					case "addModelFromRefDB":
+						TakeModel("getReferenceModelResource", JsonUtility.FromJson<CoreEvent>(eventJson).arg1);
+						break;
 				}
 			}
 			catch (Exception e)
 			{
 				Debug.LogException(e);
 			}
+		}
+
+		/// <summary>Takes the model whose resource the managed side answers and hands it back as loadModel; an empty answer sends nothing.</summary>
+		private void TakeModel(string request, string id)
+		{
+			string resource = CallPluginCallbackRet(request, id);
+			if (string.IsNullOrEmpty(resource))
+				return;
+			m_ModelResource = resource;
+			QueueCallback("loadModel", resource);
 		}
 
 		public void GetCurrentState(ref WeldetroState state)

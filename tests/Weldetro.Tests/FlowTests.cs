@@ -263,6 +263,34 @@ namespace Weldetro.Tests
 			}
 		}
 
+		private static WeldetroRigidBodyData Body(int id, float x)
+		{
+			return new WeldetroRigidBodyData { id = id, position = new WeldetroVec { x = x, y = 1f, z = 2f } };
+		}
+
+		[Fact]
+		public void RigidBodiesReportedByTheCoreAreReadEachFrameInFlight()
+		{
+			using (var game = new Game())
+			{
+				game.Sql("INSERT INTO sceneries (id, name) VALUES (3, 'Airfield')");
+				game.Sql("UPDATE sim_states SET value = '3' WHERE param = 'scene_id'");
+				game.Step(3);
+				game.app.ClickStartMenuCurrentScene();
+				game.RunUntil(() => game.app.applicationState == ApplicationState.WELDETRO_STATE_FLIGHT, 5f, "flight");
+
+				game.core.rigidBodies.AddRange(new[] { Body(5, 10f), Body(9, 20f) });
+				game.Step();
+				Assert.Equal(Body(5, 10f), game.app.GetRigidBodyData(5));
+				Assert.Equal(Body(9, 20f), game.app.GetRigidBodyData(9));
+				Assert.Equal(default(WeldetroRigidBodyData), game.app.GetRigidBodyData(7));
+
+				game.core.rigidBodies[0] = Body(5, 30f);
+				game.Step();
+				Assert.Equal(Body(5, 30f), game.app.GetRigidBodyData(5));
+			}
+		}
+
 		[Fact]
 		public void EventsAreDroppedUntilTheCoreIsInitialised()
 		{

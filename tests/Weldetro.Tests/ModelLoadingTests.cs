@@ -79,6 +79,10 @@ namespace Weldetro.Tests
 
 				lm.SelectModelAndGoToWB(1);
 				Assert.Equal(1, loads.started);
+				game.RunUntil(() => firstPilot == null, 30f, "new pilot");
+				// The new pilot took the avatar over instead of loading it again.
+				Assert.Same(avatar, game.app.modelController.modelAvatar);
+				Assert.Same(game.app.modelController.modelGameObject.transform, avatar.transform.parent);
 				game.RunUntil(() => loads.ended == 1, 30f, "modelLoadEnded");
 
 				Assert.Equal(1, game.db.GetCurrentModelId());
@@ -88,10 +92,6 @@ namespace Weldetro.Tests
 				Assert.Contains("\"6\"", Last(game, "setModelState").eventJson);
 				Assert.Equal("showModel", game.posted.Last());
 				Assert.Contains(lm.modelAssetBundles, b => b && b.name == "trainer.unity3d");
-				// The new pilot took the avatar over instead of loading it again.
-				Assert.True(firstPilot == null);
-				Assert.Same(avatar, game.app.modelController.modelAvatar);
-				Assert.Same(game.app.modelController.modelGameObject.transform, avatar.transform.parent);
 			}
 		}
 
@@ -125,6 +125,47 @@ namespace Weldetro.Tests
 		}
 
 		[Fact]
+		public void TheModelTheCoreTakesIsLoadedUnderTheModelController()
+		{
+			using (var game = NewGame())
+			using (var loads = new Loads())
+			{
+				File.WriteAllText(Bundle("barsglider.unity3d"), "BarsGlider.prefab: weldetro.Model\n");
+				game.Sql("insert into models(id, resource, enabled) values (21, 'Models/Trainer', 1), (22, 'Aircraft/BarsGlider', 1), (23, 'Models/Ghost', 1)");
+				game.Sql("update sim_states set value = 21 where param = 'model_id'");
+				var lm = LoadingManager.instance;
+				var mc = game.app.modelController;
+				var first = mc.modelAvatar;
+
+				// The workshop shows the stored model, handed back by the core, in place of the host's.
+				game.app.ClickStartMenuWorkshop();
+				game.RunUntil(() => first == null && game.app.modelController.modelAvatar, 30f, "stored model");
+				Assert.Equal("Trainer(Clone)", game.app.modelController.modelAvatar.name);
+				Assert.Contains(game.core.callbacks, c => c.eventName == "loadModel" && c.eventJson.Contains("\"arg1\":\"Models/Trainer\""));
+				var trainer = game.app.modelController.modelAvatar;
+
+				lm.SelectModelAndGoToWB(22);
+				game.RunUntil(() => loads.ended == 1, 30f, "user model");
+				mc = game.app.modelController;
+				Assert.Equal("BarsGlider(Clone)", mc.modelAvatar.name);
+				Assert.Same(mc.modelGameObject.transform, mc.modelAvatar.transform.parent);
+				Assert.True(trainer == null);
+
+				lm.SelectReferenceModelAndGoToScene(7, "Glider");
+				game.RunUntil(() => loads.ended == 2, 30f, "reference model");
+				Assert.Equal("Glider(Clone)", game.app.modelController.modelAvatar.name);
+
+				game.log.Clear();
+				lm.SelectModelAndGoToWB(23);
+				game.RunUntil(() => loads.ended == 3, 30f, "model without a bundle");
+				Assert.Contains("Prefab null.Models/Ghost", game.log);
+				Assert.DoesNotContain(game.log, l => l.StartsWith("Exception"));
+				Assert.Null(game.app.modelController.modelAvatar);
+				Assert.Equal(ApplicationState.WELDETRO_STATE_WORK_BENCH, game.app.applicationState);
+			}
+		}
+
+		[Fact]
 		public void ReloadLoadsTheSceneryByNameAndSetsUpVolumes()
 		{
 			using (var game = NewGame())
@@ -133,13 +174,15 @@ namespace Weldetro.Tests
 				var lm = LoadingManager.instance;
 				ToFlight(game);
 				var model = game.app.modelController.modelAvatar;
-				var emitter = new GameObject("Engine").AddComponent<WeldetroSoundEmitter>();
-				emitter.transform.SetParent(model.transform, false);
 				var ambient = WeldetroSoundManager.instance.bankLoader.gameObject.AddComponent<WeldetroSoundEmitter>();
-				Game.Set(SettingsManager.instance, "m_AmbientVolume", 0.3f);
 				game.core.postedEvents.Clear();
 
 				lm.Reload(1, 4, false);
+				// The core hands the chosen model back; the volume set after it loaded is reapplied at the end.
+				game.RunUntil(() => game.app.modelController.modelAvatar != model, 30f, "new avatar");
+				var emitter = new GameObject("Engine").AddComponent<WeldetroSoundEmitter>();
+				emitter.transform.SetParent(game.app.modelController.modelAvatar.transform, false);
+				Game.Set(SettingsManager.instance, "m_AmbientVolume", 0.3f);
 				game.RunUntil(() => loads.ended == 1, 30f, "modelLoadEnded");
 
 				Assert.Equal(1, loads.started);

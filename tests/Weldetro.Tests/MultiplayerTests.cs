@@ -221,6 +221,147 @@ namespace Weldetro.Tests
 			}
 		}
 
+		/// <summary>In flight over "Field" (scenery 2), hosting room1; "Ridge" is scenery 31.</summary>
+		private static void Hosting(Game game)
+		{
+			Flight(game);
+			game.Sql("INSERT INTO sceneries (id, name) VALUES (31, 'Ridge')");
+			Connect(game);
+			game.app.currentSession = Session("room1");
+			game.app.StartCoroutine(game.app.CreateRoomOnLevelLoad());
+			game.RunUntil(() => PhotonNetwork.inRoom, 2f, "room");
+		}
+
+		private static void LoadSceneryComplete(Game game, int id, string sceneName)
+		{
+			game.app.PluginCallback("loadSceneryComplete", JsonUtility.ToJson(new PluginEvent { arg1 = id.ToString(), arg3 = "{\"sceneName\":\"" + sceneName + "\"}" }));
+		}
+
+		[Fact]
+		public void ShownOnlineMenuListsARowPerRoomAndADoubleClickJoinsIt()
+		{
+			using (var game = new Game())
+			{
+				game.Step(3);
+				game.Sql("INSERT INTO sceneries (id, name) VALUES (2, 'Field')");
+				Connect(game);
+				foreach (var session in new[] { Session("room1"), new weldetro.json.session { id = "room2", name = "Skyhawks", type = "race", scenery = "Hills", sceneryId = 2, canJoin = true } })
+				{
+					ServerOptions.CreateRoom(session.id, session, 4);
+					game.RunUntil(() => PhotonNetwork.inRoom, 2f, "room");
+					PhotonNetwork.LeaveRoom();
+					game.RunUntil(() => PhotonNetwork.insideLobby, 2f, "lobby");
+				}
+				var menu = UIManager.instance.onlineMenu;
+				Assert.Empty(menu.GetComponentsInChildren<OnlineMenuSessionItem>());
+
+				menu.dialog.Show();
+				game.Step();
+				var rows = menu.GetComponentsInChildren<OnlineMenuSessionItem>();
+				Assert.Equal(new[] { "My room", "Skyhawks" }, rows.Select(r => r.m_NameText.text));
+				Assert.Equal(new[] { "Field", "Hills" }, rows.Select(r => r.m_SceneryText.text));
+				Assert.Equal(new[] { "0/4", "0/4" }, rows.Select(r => r.m_PlayersText.text));
+				Assert.Equal(new[] { "room1", "room2" }, rows.Select(r => r.sessionId));
+				Assert.Equal(new[] { "freeflight", "race" }, rows.Select(r => r.type));
+				Assert.All(rows, r => Assert.Same(menu, r.owner));
+				Assert.Equal("2", rows[1].sceneId);
+				Assert.Equal(PhotonNetwork.networkingPeer.RoundTripTime.ToString(), rows[1].m_LatencyText.text);
+
+				// Each refresh, 3 s apart, replaces the rows.
+				game.Run(3.1f);
+				Assert.True(rows[0] == null);
+				rows = menu.GetComponentsInChildren<OnlineMenuSessionItem>();
+				Assert.Equal(2, rows.Length);
+
+				rows[1].OnPointerClick(new PointerEventData(null));
+				game.Run(2.1f);
+				rows[1].OnPointerClick(new PointerEventData(null));
+				Assert.Equal("room2", game.app.sessionId);
+				game.RunUntil(() => PhotonNetwork.inRoom, 60f, "room joined");
+				Assert.Equal("room2", PhotonNetwork.room.Name);
+				Assert.False(MultiplayerConnector.isHost);
+			}
+		}
+
+		[Fact]
+		public void CreateSessionHostsTheSelectedSessionOnceTheSceneryIsReadyAndConnected()
+		{
+			using (var game = new Game())
+			{
+				game.Step(3);
+				game.Sql("INSERT INTO sceneries (id, name) VALUES (31, 'Ridge')");
+				var menu = UIManager.instance.onlineMenu;
+				menu.selectedSession = new weldetro.json.session { name = "skyhawks", type = "freeflight", sceneryId = 31 };
+
+				menu.ClickCreateSession();
+				bool ready = false;
+				ApplicationManager.sceneReady += (s, m) => ready = true;
+				game.RunUntil(() => ready, 60f, "scene ready");
+				game.Run(2f);
+				Assert.Equal("Ridge", SceneManager.GetActiveScene().name);
+				Assert.False(PhotonNetwork.inRoom);
+
+				Connect(game);
+				game.RunUntil(() => PhotonNetwork.inRoom, 2f, "room");
+				var room = PhotonNetwork.room;
+				Assert.True(MultiplayerConnector.isHost);
+				Assert.False(string.IsNullOrEmpty(room.Name));
+				Assert.Equal(room.Name, game.app.currentSession.id);
+				Assert.Equal("skyhawks", room.CustomProperties["name"]);
+				Assert.Equal(31, room.CustomProperties["sceneryId"]);
+				Assert.Equal("Ridge", room.CustomProperties["scenery"]);
+			}
+		}
+
+		[Fact]
+		public void HostedRoomAdvertisesTheSceneryOfEachLoad()
+		{
+			using (var game = new Game())
+			{
+				Hosting(game);
+				bool ended = false;
+				LoadingManager.sceneLoadEnded += () => ended = true;
+				LoadSceneryComplete(game, 32, "CoastalRidge");
+				game.RunUntil(() => ended, 30f, "scene load end");
+				Assert.Equal(32, PhotonNetwork.room.CustomProperties["sceneryId"]);
+				Assert.Equal("CoastalRidge", PhotonNetwork.room.CustomProperties["scenery"]);
+
+				ended = false;
+				LoadingManager.modelLoadEnded += () => ended = true;
+				LoadingManager.instance.Reload(game.db.GetCurrentModelId(), 31, false);
+				game.RunUntil(() => ended, 30f, "reload end");
+				Assert.Equal("Ridge", SceneManager.GetActiveScene().name);
+				Assert.Equal(31, PhotonNetwork.room.CustomProperties["sceneryId"]);
+				Assert.Equal("Ridge", PhotonNetwork.room.CustomProperties["scenery"]);
+			}
+		}
+
+		[Fact]
+		public void SceneryLoadOfTheCoreRunsTheSceneLoadMachine()
+		{
+			using (var game = new Game())
+			{
+				Hosting(game);
+				var events = new System.Collections.Generic.List<string>();
+				LoadingManager.sceneLoadStarted += () => events.Add(PhotonNetwork.isMessageQueueRunning ? "started" : "started, paused");
+				LoadingManager.sceneLoadEnded += () => events.Add(PhotonNetwork.isMessageQueueRunning ? "ended" : "ended, paused");
+				var state = game.core.weldetroState;
+				state.modelData.position.x = 50f;
+				game.core.weldetroState = state;
+				game.core.postedEvents.Clear();
+
+				LoadSceneryComplete(game, 32, "CoastalRidge");
+				game.RunUntil(() => events.Contains("ended"), 30f, "scene load end");
+
+				Assert.Equal(new[] { "started, paused", "ended" }, events.Distinct());
+				Assert.Equal("CoastalRidge", SceneManager.GetActiveScene().name);
+				Assert.Equal(new[] { "setModelState", "showModel" }, game.posted.Where(n => n == "setModelState" || n == "showModel"));
+				Assert.Equal("5", JsonUtility.FromJson<PluginEvent>(game.core.postedEvents.Single(e => e.eventName == "setModelState").eventJson).arg1);
+				Assert.Equal(game.core.modelStartPosition.x, game.core.GetModelPosition().x);
+				Assert.Equal(LoadingManager.SceneLoadingState.None, LoadingManager.instance.sceneLoadingState);
+			}
+		}
+
 		[Fact]
 		public void SpawnerMakesTheTeamShipWhoseOwnerWritesItsPose()
 		{
