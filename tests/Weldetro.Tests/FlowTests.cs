@@ -15,7 +15,7 @@ namespace Weldetro.Tests
 	/// </summary>
 	public class FlowTests
 	{
-		private static void Core(Game game, string name, string arg1, string arg2 = null, string arg3 = null)
+		internal static void Core(Game game, string name, string arg1, string arg2 = null, string arg3 = null)
 		{
 			game.app.PluginCallback(name, JsonUtility.ToJson(new PluginEvent { type = name, arg1 = arg1, arg2 = arg2, arg3 = arg3 }));
 		}

@@ -232,11 +232,6 @@ namespace Weldetro.Tests
 			game.RunUntil(() => PhotonNetwork.inRoom, 2f, "room");
 		}
 
-		private static void LoadSceneryComplete(Game game, int id, string sceneName)
-		{
-			game.app.PluginCallback("loadSceneryComplete", JsonUtility.ToJson(new PluginEvent { arg1 = id.ToString(), arg3 = "{\"sceneName\":\"" + sceneName + "\"}" }));
-		}
-
 		[Fact]
 		public void ShownOnlineMenuListsARowPerRoomAndADoubleClickJoinsIt()
 		{
@@ -321,7 +316,7 @@ namespace Weldetro.Tests
 				Hosting(game);
 				bool ended = false;
 				LoadingManager.sceneLoadEnded += () => ended = true;
-				LoadSceneryComplete(game, 32, "CoastalRidge");
+				FlowTests.Core(game, "loadSceneryComplete", "32", null, "{\"sceneName\":\"CoastalRidge\"}");
 				game.RunUntil(() => ended, 30f, "scene load end");
 				Assert.Equal(32, PhotonNetwork.room.CustomProperties["sceneryId"]);
 				Assert.Equal("CoastalRidge", PhotonNetwork.room.CustomProperties["scenery"]);
@@ -350,7 +345,7 @@ namespace Weldetro.Tests
 				game.core.weldetroState = state;
 				game.core.postedEvents.Clear();
 
-				LoadSceneryComplete(game, 32, "CoastalRidge");
+				FlowTests.Core(game, "loadSceneryComplete", "32", null, "{\"sceneName\":\"CoastalRidge\"}");
 				game.RunUntil(() => events.Contains("ended"), 30f, "scene load end");
 
 				Assert.Equal(new[] { "started, paused", "ended" }, events.Distinct());
