@@ -49,7 +49,7 @@ public class ObjectExtrapolation : Photon.MonoBehaviour
 		this.lastTime = Time.time;
 		this.latestCorrectPos = vector31;
 		this.latestCorrectRot = quaternion1;
-		base.transform.position = this.latestCorrectPos;
+		base.transform.localPosition = this.latestCorrectPos;
 	}
 
 	public void Update()

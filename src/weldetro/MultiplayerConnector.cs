@@ -244,10 +244,15 @@ namespace weldetro
 
         /// <summary>
         /// Connecting again happens in OnDisconnectedFromPhoton, which reads this flag and then
-        /// clears it.
+        /// clears it. With no connection to drop, no such callback comes, so it connects at once.
         /// </summary>
         public void Reconnect()
         {
+            if (PhotonNetwork.connected == false && isDisconnecting == false)
+            {
+                Connect();
+                return;
+            }
             Disconnect();
             IsReconnecting = true;
         }

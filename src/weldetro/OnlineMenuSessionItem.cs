@@ -6,7 +6,7 @@ using System.Collections;
 namespace weldetro {
 	/// <summary>
 	/// Row in the online session list; a single click selects its session on the owner menu, a
-	/// second click after the countdown joins it.
+	/// second click within the two second countdown joins it.
 	/// </summary>
 	public class OnlineMenuSessionItem : MonoBehaviour, IPointerClickHandler {
 		//below fields will have the same value as the session object
@@ -23,12 +23,8 @@ namespace weldetro {
 		private int tap;
 		private float interval = 2f;
 		private bool readyForDoubleTap= false;
-		/// <summary>
-		/// Color components here are used as given, not divided by 255; Unity clamps them when
-		/// rendering, so these act as full white.
-		/// </summary>
-		public Color m_NormalColor = new Color(34f, 34f, 34f, 255f);
-		public Color m_HighlightedColor = new Color(77f, 131f, 37f, 255f);
+		public Color m_NormalColor = new Color(34f / 255f, 34f / 255f, 34f / 255f, 1f);
+		public Color m_HighlightedColor = new Color(77f / 255f, 131f / 255f, 37f / 255f, 1f);
 
 		public OnlineMenuSessionItem() {
 		}
@@ -60,8 +56,8 @@ namespace weldetro {
 
 		public void OnPointerClick(PointerEventData eventData)
 		{
-			// Taps are counted without a reset, so any click after the first arrives once the two
-			// second countdown has finished joins the session, however far apart the clicks are.
+			// A second click while the two second countdown runs joins the session; once it has
+			// run, the next click starts a fresh countdown.
 			tap++;
 			if (tap == 1)
 			{
@@ -79,8 +75,10 @@ namespace weldetro {
 		}
 		private IEnumerator DoubleTapInterval()
         {
-			yield return new WaitForSeconds(interval);
 			readyForDoubleTap = true;
+			yield return new WaitForSeconds(interval);
+			readyForDoubleTap = false;
+			tap = 0;
         }
 		public void SetName(string val) {
 			m_NameText.text = val;

@@ -188,13 +188,13 @@ namespace Weldetro.Tests
 				Assert.Equal("room1", menu.selectedSessionId);
 				Assert.Equal("2", menu.selectedSceneId);
 				Assert.Same(row.session, menu.selectedSession);
-				Assert.Equal(row.m_HighlightedColor, row.m_Button.colors.normalColor);
-				Assert.Equal(other.m_NormalColor, other.m_Button.colors.normalColor);
+				Assert.Equal(new Color(77f / 255f, 131f / 255f, 37f / 255f), row.m_Button.colors.normalColor);
+				Assert.Equal(new Color(34f / 255f, 34f / 255f, 34f / 255f), other.m_Button.colors.normalColor);
 				Assert.False(game.app.joinRoomOnLevelLoad);
 
 				float readyTime = -1f;
 				ApplicationManager.sceneReady += (s, m) => readyTime = Time.time;
-				game.Run(2.1f);
+				game.Run(1f);
 				Click(row);
 				Assert.True(game.app.joinRoomOnLevelLoad);
 				Assert.Equal("room1", game.app.sessionId);
@@ -269,7 +269,7 @@ namespace Weldetro.Tests
 				Assert.Equal(2, rows.Length);
 
 				rows[1].OnPointerClick(new PointerEventData(null));
-				game.Run(2.1f);
+				game.Run(0.5f);
 				rows[1].OnPointerClick(new PointerEventData(null));
 				Assert.Equal("room2", game.app.sessionId);
 				game.RunUntil(() => PhotonNetwork.inRoom, 60f, "room joined");
@@ -401,19 +401,23 @@ namespace Weldetro.Tests
 		}
 
 		[Fact]
-		public void RemoteCopyMovesOnFromItsLastTwoPoses()
+		public void RemoteCopyUnderAMovedParentMovesOnFromItsLastTwoLocalPoses()
 		{
 			using (var game = new Game(false))
 			{
 				var ship = RemoteShip();
 				Assert.True(ship.enabled);
+				var carrier = new GameObject("Carrier").transform;
+				carrier.position = new Vector3(10, 0, 0);
+				carrier.rotation = Quaternion.Euler(0, 90, 0);
+				ship.transform.SetParent(carrier, false);
 				EngineLoop.Step(0.5f);
 				EngineLoop.Step(0.5f);
 				Receive(ship, new Vector3(2, 0, 0), Quaternion.identity);
 				EngineLoop.Step(0.5f);
 				EngineLoop.Step(0.5f);
 				Receive(ship, new Vector3(4, 0, 0), Quaternion.Euler(0, 10, 0));
-				Assert.Equal(new Vector3(4, 0, 0), ship.transform.position);
+				Assert.Equal(new Vector3(4, 0, 0), ship.transform.localPosition);
 
 				// 2 s after the last pose: 2 units a second more, and the 10 degree turn twice over.
 				for (int i = 0; i < 4; i++)
@@ -421,8 +425,8 @@ namespace Weldetro.Tests
 					EngineLoop.Step(0.5f);
 				}
 				Assert.Equal(4f, Time.time);
-				Assert.True(Vector3.Distance(new Vector3(8, 0, 0), ship.transform.position) < 1e-4f);
-				Assert.True(Quaternion.Euler(0, 20, 0) == ship.transform.rotation);
+				Assert.True(Vector3.Distance(new Vector3(8, 0, 0), ship.transform.localPosition) < 1e-4f);
+				Assert.True(Quaternion.Euler(0, 20, 0) == ship.transform.localRotation);
 			}
 		}
 
@@ -441,18 +445,17 @@ namespace Weldetro.Tests
 		}
 
 		[Fact]
-		public void ReconnectConnectsAgainOnlyAfterADisconnect()
+		public void ReconnectConnectsWhetherOrNotAConnectionIsLeftToDrop()
 		{
 			using (var game = new Game())
 			{
 				game.Step(3);
 				var mc = MultiplayerConnector.instance;
 				mc.Reconnect();
-				game.Step(3);
-				Assert.True(MultiplayerConnector.isDisconnected);
-				Assert.DoesNotContain("Connecting.", game.log);
+				game.RunUntil(() => MultiplayerConnector.isLobbyReady, 2f, "lobby");
+				Assert.DoesNotContain("Disconnected.", game.log);
+				Assert.False(MultiplayerConnector.IsReconnecting);
 
-				Connect(game);
 				game.log.Clear();
 				mc.Reconnect();
 				game.Step(2);
@@ -463,7 +466,7 @@ namespace Weldetro.Tests
 		}
 
 		[Fact]
-		public void SecondClickJoinsOnlyOnceTheTwoSecondCountdownHasRun()
+		public void SecondClickJoinsOnlyWithinTheTwoSecondCountdown()
 		{
 			using (var game = new Game())
 			{
@@ -471,11 +474,10 @@ namespace Weldetro.Tests
 				game.Sql("INSERT INTO sceneries (id, name) VALUES (2, 'Field')");
 				var row = Row("room1", Session("room1"));
 				Click(row);
-				game.Run(1f);
+				game.Run(2.1f);
 				Click(row);
-				game.Run(0.9f);
 				Assert.False(game.app.joinRoomOnLevelLoad);
-				game.Run(0.2f);
+				game.Run(1.9f);
 				Click(row);
 				Assert.True(game.app.joinRoomOnLevelLoad);
 				Assert.Equal("room1", game.app.sessionId);
