@@ -315,9 +315,12 @@ namespace weldetro
                         switch (title)
                         {
                             case "ResponseMode":
-                                // int.Parse throws on an empty or non-numeric value. Setup catches
-                                // the exception, and loading stops at that point.
-                                respMode = int.Parse(value);
+                                // An empty value counts as no ResponseMode row. int.Parse throws on
+                                // a non-numeric value; Setup catches it, and loading stops there.
+                                if (!string.IsNullOrEmpty(value))
+                                {
+                                    respMode = int.Parse(value);
+                                }
                                 break;
                             case "VBarSportMode":
                                 flEqHelperService.SetVBarModeValues(value, "1");
@@ -443,7 +446,10 @@ namespace weldetro
                         switch (title)
                         {
                             case "ResponseMode":
-                                respMode = int.Parse(value);
+                                if (!string.IsNullOrEmpty(value))
+                                {
+                                    respMode = int.Parse(value);
+                                }
                                 break;
                             case "VBarSportMode":
                                 flEqHelperService.SetVBarModeValues(value, "1");
@@ -619,8 +625,8 @@ namespace weldetro
 
                     if (attribName == "ResponseMode")
                     {
-                        // int.Parse throws if ResponseMode is NULL or empty.
-                        var selectedVBarMode = int.Parse(attribValue);
+                        // A NULL or empty ResponseMode counts as mode 1, the first option.
+                        var selectedVBarMode = string.IsNullOrEmpty(attribValue) ? 1 : int.Parse(attribValue);
                         currentResponseMode = selectedVBarMode;
 
                         if (m_FlybarlessMode)
@@ -628,8 +634,7 @@ namespace weldetro
                             // Fix the indexing,
                             var optionIndex = selectedVBarMode - 1;
 
-                            // Only the upper bound is checked. A stored mode of 0 gives -1.
-                            if (optionIndex < applicationManager.flybarlessOptions.Length)
+                            if (optionIndex >= 0 && optionIndex < applicationManager.flybarlessOptions.Length)
                             {
                                 m_FlybarlessMode.captionText.text = applicationManager.flybarlessOptions[optionIndex];
                                 m_FlybarlessMode.value = optionIndex;
@@ -727,6 +732,8 @@ namespace weldetro
             catch (System.Exception e)
             {
                 Debug.LogException(e);
+                // SetCurrentResponseMode may throw after raising isInitialising.
+                isInitialising = false;
             }
         }
 
@@ -783,7 +790,7 @@ namespace weldetro
                                     }
                                     else
                                     {
-                                        s.SetValue(flEqVal);
+                                        s.SetValue(sliderVal);
                                     }
                                 }
                             }

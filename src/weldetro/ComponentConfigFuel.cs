@@ -101,8 +101,8 @@ namespace weldetro
                 {
                     string fuelValue = Util.GetFieldValue(row, "FlEqNitroBoost");
 
-                    // int.Parse throws on a missing value. The catch then leaves isInitialising
-                    // true, which blocks both change handlers.
+                    // int.Parse throws on a missing value. The catch then clears isInitialising,
+                    // so both change handlers still save later picks.
                     int indexOfFuelValue = m_FuelNitroValues.IndexOf(int.Parse(fuelValue));
 
                     m_FuelNitroDropdown.value = indexOfFuelValue;
@@ -115,12 +115,12 @@ namespace weldetro
                     m_SmokeColourDropdown.value = indexOfSmokeValue;
                 }
 
-                // This line is reached only on success. It is not in a finally block.
                 isInitialising = false;
             }
             catch (System.Exception e)
             {
                 Debug.LogException(e);
+                isInitialising = false;
             }
         }
 

@@ -174,10 +174,11 @@ namespace weldetro
                     string applied = "true";
                     updateAttribs(title, value, applied);
 
-                    // This second write replaces the escdata row with a new object that has only
-                    // the three RPMs set, so the mode written just above is not carried into it.
+                    // This second write replaces the escdata row with a new object, so it carries
+                    // the switch's mode as the first write stored it.
                     ESCData escData = new ESCData();
 
+                    escData.mode = (m_NormalSwitch.isOn == true) ? 1 : 0;
                     escData.rpm1 = m_GovernorRpmSlider0.GetValueAsFloat();
                     escData.rpm2 = m_GovernorRpmSlider1.GetValueAsFloat();
                     escData.rpm3 = m_GovernorRpmSlider2.GetValueAsFloat();
@@ -299,8 +300,9 @@ namespace weldetro
                 }
 
                 // The slider maximum is never below the stored target, so a saved RPM is not
-                // clipped when the slider range is set.
-                if(esc.maxRPMSlider < esc.FlEqGovReqHeadRPM)
+                // clipped when the slider range is set. No stored gear teeth give 0 / 0, which
+                // also falls back to the target.
+                if(float.IsNaN(esc.maxRPMSlider) || esc.maxRPMSlider < esc.FlEqGovReqHeadRPM)
                 {
                     esc.maxRPMSlider = esc.FlEqGovReqHeadRPM;
                 }

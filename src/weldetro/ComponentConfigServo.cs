@@ -73,7 +73,7 @@ namespace weldetro
                     "(SELECT id FROM configured_models WHERE lft = (SELECT lft + 1 FROM configured_models WHERE id = '" + selectedComponentRowId.ToString() + "')) as servo_horn_cm_id," +
                     "(SELECT value FROM attribs WHERE configured_model_id = '" + selectedComponentRowId.ToString() + "' AND title = 'Voltage') as voltage";
                 json.query q = applicationManager.ExecuteQuery(query);
-                if (q != null)
+                if (q != null && m_VoltageDropdown)
                 {
                     foreach (json.rows r in q.rows)
                     {

@@ -94,9 +94,11 @@ namespace weldetro {
 						if (title != null) {
 							switch (title) {
 								case "ResponseMode":
-									// Int32.Parse throws on a null or non-numeric value, and the
-									// outer catch then ends setup with isInitialising still true.
-									respMode = Int32.Parse(value);
+									// A null or empty value counts as no ResponseMode row, as in
+									// OnQueryResult.
+									if (!string.IsNullOrEmpty(value)) {
+										respMode = Int32.Parse(value);
+									}
 									break;
 								case "VBarSportMode":
 									// The second argument numbers the modes 1 to 4, matching
@@ -187,7 +189,9 @@ namespace weldetro {
 					if (title != null) {
 						switch (title) {
 							case "ResponseMode":
-								respMode = Int32.Parse(value);
+								if (!string.IsNullOrEmpty(value)) {
+									respMode = Int32.Parse(value);
+								}
 								break;
 							case "VBarSportMode":
 								flEqHelperService.SetVBarModeValues(value, "1");
@@ -405,11 +409,13 @@ namespace weldetro {
 									currentResponseMode = respMode;
 									if (m_FlybarlessMode) {
 										int flybarlessIdx = respMode - 1;
-										// Only checks the upper bound; mode 0 gives index -1 and
-										// throws on the options array.
-										if (flybarlessIdx < app.flybarlessOptions.Length) {
+										if (flybarlessIdx >= 0 && flybarlessIdx < app.flybarlessOptions.Length) {
 											m_FlybarlessMode.captionText.text = app.flybarlessOptions[flybarlessIdx];
+											// Showing the stored mode is no user pick, so the change
+											// handler does not apply its preset.
+											isInitialising = true;
 											m_FlybarlessMode.value = flybarlessIdx;
+											isInitialising = false;
 											m_FlybarlessMode.RefreshShownValue();
 										}
 									}
@@ -509,7 +515,7 @@ namespace weldetro {
 									if (key == "FlEqVBarStickSensitivity")
 										slider.SetValue(Mathf.Round((fleqVal * 0.861f) + 0.50f));
 									else
-										slider.SetValue(fleqVal);
+										slider.SetValue(val);
 								}
 							}
 						}

@@ -93,6 +93,22 @@ namespace Weldetro.Tests
 			}
 		}
 
+		[Fact]
+		public void FuelPanelWithoutNitroBoostStillWritesSmokePick()
+		{
+			using (var game = Open(10))
+			{
+				Attrib(game, 10, "template", "RedSmoke");
+				var panel = Panel<ComponentConfigFuel>();
+				Dropdown(panel, "m_FuelNitroDropdown", "5%", "10%");
+				var smoke = Dropdown(panel, "m_SmokeColourDropdown", "None", "White", "Red", "Blue");
+				smoke.onValueChanged.AddListener(panel.OnSmokeColourDropdownChanged);
+				Enable(game, panel);
+				smoke.value = 3;
+				Assert.Equal("BlueSmoke", Value(game, 10, "template"));
+			}
+		}
+
 		private class Governor
 		{
 			public ComponentConfigGovernor panel;
@@ -182,6 +198,23 @@ namespace Weldetro.Tests
 				ShowDialog(game, false);
 				Assert.NotNull(Posted(game, "setEscMode"));
 				Assert.Equal("{\"mode\":0,\"rpm1\":1500,\"rpm2\":1700,\"rpm3\":2000}", Value(game, 11, "escdata"));
+
+				ShowDialog(game, true);
+				g.normal.OnPointerClick(new PointerEventData(null));
+				ShowDialog(game, false);
+				Assert.Equal("{\"mode\":1,\"rpm1\":1500,\"rpm2\":1700,\"rpm3\":2000}", Value(game, 11, "escdata"));
+			}
+		}
+
+		[Fact]
+		public void GovernorSliderMaximumIsStoredTargetWithoutGearing()
+		{
+			using (var game = Open(11))
+			{
+				var g = MakeGovernor(game);
+				game.Sql("delete from attribs where configured_model_id = 19");
+				Enable(game, g.panel);
+				Assert.Equal(1800f, g.rpm.maxValue);
 			}
 		}
 

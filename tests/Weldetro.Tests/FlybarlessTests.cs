@@ -358,19 +358,40 @@ namespace Weldetro.Tests
 			}
 		}
 
-		[Fact]
-		public void PanelWithAnEmptyResponseModeLogsTheErrorAndStaysUsable()
+		[Theory]
+		[InlineData("", null)]
+		[InlineData("1", "VBarCustomMode")]
+		public void PanelLoadsAndStaysUsableWithAnEmptyResponseModeOrAMissingPreset(string responseMode, string droppedPreset)
 		{
-			using (var game = Start(""))
+			using (var game = Start(responseMode))
 			{
+				game.Sql("DELETE FROM attribs WHERE title = '" + droppedPreset + "'");
 				var p = OpenPanel(game);
-				Assert.Contains(game.log, l => l.Contains("FormatException"));
-				Assert.False(p.panel.isInitialising);
+				Assert.Equal(60f, p.agility.GetValueAsFloat());
+				Assert.DoesNotContain(game.log, l => l.Contains("FormatException"));
 
+				p.mode.value = 3;
 				p.aileron.slider.value = 70;
 				game.RunUntil(() => Events(game, "applyFlybarless").Length == 1, 3.1f, "batch");
 				game.Step();
 				Assert.Equal(70f, AttribF(game, Titles[4]));
+			}
+		}
+
+		[Theory]
+		[InlineData("", 0)]
+		[InlineData("3", 2)]
+		public void QuickDialogOpensOnTheStoredModeWithoutApplyingIt(string responseMode, int index)
+		{
+			using (var game = Start(responseMode))
+			{
+				var q = BuildQuick();
+				q.quick.dialog.Show();
+				game.Run(0.3f);
+				Assert.Equal(60f, q.sliders[0].GetValueAsFloat());
+				Assert.Equal(index, q.mode.value);
+				Assert.Empty(Events(game, "updateResponseMode"));
+				Assert.False(q.quick.isInitialising);
 			}
 		}
 	}
