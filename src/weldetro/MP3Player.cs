@@ -375,7 +375,7 @@ namespace weldetro {
                 // The handle is cleared after release so a second DestroySystem call skips the
                 // release.
                 t1.release();
-                system.clearHandle();
+                m_system.clearHandle();
 
             }
 
@@ -570,20 +570,19 @@ namespace weldetro {
 
                 m_idTag = string.Empty;
 
-                // For ID3v2 the title is read from the frame named TIT2; other formats use TRACK
-                // and TITLE by name.
+                // For ID3v2 the track and title are read from the frames named TRCK and TIT2; other
+                // formats use TRACK (TRACKNUMBER in a Vorbis comment) and TITLE by name.
                 if(tag1.type == FMOD.TAGTYPE.ID3V2) {
-                    m_sound.getTag("TRACK", 0, out tag1);
+                    m_sound.getTag("TRCK", 0, out tag1);
                     switch(tag1.datatype) {
                         case FMOD.TAGDATATYPE.INT:
-                            trackNumber = (int)tag1.data;
+                            trackNumber = Marshal.ReadInt32(tag1.data);
                             break;
                         case FMOD.TAGDATATYPE.STRING:
 
                             string sTrack = Marshal.PtrToStringAnsi(tag1.data);
-                            // int.Parse throws on text such as "3/12", and nothing here catches
-                            // the exception.
-                            trackNumber = int.Parse(sTrack);
+                            // Reads the number before any "/total", as in "3/12"; other text gives 0.
+                            int.TryParse(sTrack.Split('/')[0], out trackNumber);
                             break;
                     }
 
@@ -599,14 +598,14 @@ namespace weldetro {
                     m_idTag = songTitle;
                 }
                 else {
-                    m_sound.getTag("TRACK", 0, out tag1);
+                    m_sound.getTag(tag1.type == FMOD.TAGTYPE.VORBISCOMMENT ? "TRACKNUMBER" : "TRACK", 0, out tag1);
                     switch(tag1.datatype) {
                         case FMOD.TAGDATATYPE.INT:
-                            trackNumber = (int)tag1.data;
+                            trackNumber = Marshal.ReadInt32(tag1.data);
                             break;
                         case FMOD.TAGDATATYPE.STRING:
                             string sTrack = Marshal.PtrToStringAnsi(tag1.data);
-                            trackNumber = int.Parse(sTrack);
+                            int.TryParse(sTrack.Split('/')[0], out trackNumber);
                             break;
                     }
 
@@ -640,16 +639,22 @@ namespace weldetro {
             if(m_sound.handle != IntPtr.Zero) {
 
                 FMOD.TAG tag1;
-                m_sound.getTag(tagName, 0, out tag1);
+                // Queries with no name at index 0 only to read the tag type of the file.
+                m_sound.getTag(null, 0, out tag1);
 
                 if(tag1.type == FMOD.TAGTYPE.ID3V2) {
 
-                    // Only TITLE is mapped to its ID3v2 frame name; any other name is queried as
-                    // given.
+                    // TITLE and TRACK are mapped to their ID3v2 frame names; any other name is
+                    // queried as given.
                     if(tagName == "TITLE") {
 
                         tagName = "TIT2";
                         
+                    }
+                    else if(tagName == "TRACK") {
+
+                        tagName = "TRCK";
+
                     }
 
                     m_sound.getTag(tagName, 0, out tag1);
@@ -665,10 +670,17 @@ namespace weldetro {
                 }
                 else {
 
+                    // A Vorbis comment keeps the track number as TRACKNUMBER.
+                    if(tag1.type == FMOD.TAGTYPE.VORBISCOMMENT && tagName == "TRACK") {
+
+                        tagName = "TRACKNUMBER";
+
+                    }
+
                     m_sound.getTag(tagName, 0, out tag1);
                     switch(tag1.datatype) {
                         case FMOD.TAGDATATYPE.INT:
-
+                            data = Marshal.ReadInt32(tag1.data).ToString();
                             break;
                         case FMOD.TAGDATATYPE.STRING:
                             data = Marshal.PtrToStringAnsi(tag1.data);

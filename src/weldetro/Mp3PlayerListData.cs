@@ -33,6 +33,7 @@ namespace weldetro {
         /// </summary>
         [SerializeField] Mp3ListData m_Mp3ListData = new Mp3ListData();
         [SerializeField] bool m_IsDirty = true;
+        Coroutine m_BuildDataCoroutine;
 
         /// <summary>
         /// Raised after a synchronous or coroutine build finishes, even if some folders failed to
@@ -189,11 +190,9 @@ namespace weldetro {
 
                             string filePath = file.Replace("\\", "/");
 
-                            string ext = Path.GetExtension(filePath);
+                            string ext = Path.GetExtension(filePath).ToLowerInvariant();
 
-                            // Matches by substring, so extensions such as ".mp4" or ".mpc" also
-                            // pass the "mp" test.
-                            if(ext.Contains("mp3") || ext.Contains("ogg") || ext.Contains("mp")) {
+                            if(ext == ".mp3" || ext == ".ogg" || ext == ".mp2") {
 
                                 mp3player.Load(filePath);
 
@@ -294,9 +293,9 @@ namespace weldetro {
 
                         string filePath = file.Replace("\\", "/");
 
-                        string ext = Path.GetExtension(filePath);
+                        string ext = Path.GetExtension(filePath).ToLowerInvariant();
 
-                        if(ext.Contains("mp3") || ext.Contains("ogg") || ext.Contains("mp")) {
+                        if(ext == ".mp3" || ext == ".ogg" || ext == ".mp2") {
 
                             mp3player.Load(filePath);
 
@@ -341,6 +340,20 @@ namespace weldetro {
 
         }
 
+        /// <summary>
+        /// Stops a rebuild still running before starting another, so the earlier one neither walks
+        /// the changed folder list nor adds its tracks a second time.
+        /// </summary>
+        void RestartBuildData() {
+
+            if(m_BuildDataCoroutine != null) {
+                StopCoroutine(m_BuildDataCoroutine);
+            }
+
+            m_BuildDataCoroutine = StartCoroutine(BuildDataCoroutine());
+
+        }
+
         public void AddPath(string path) {
 
             UIManager uiManager = UIManager.instance;
@@ -351,7 +364,7 @@ namespace weldetro {
             // twice.
             m_Mp3ListData.paths.Add(path);
 
-            StartCoroutine(BuildDataCoroutine());
+            RestartBuildData();
 
         }
 
@@ -363,7 +376,7 @@ namespace weldetro {
 
             m_Mp3ListData.paths.Remove(path);
 
-            StartCoroutine(BuildDataCoroutine());
+            RestartBuildData();
 
         }
 
@@ -375,7 +388,7 @@ namespace weldetro {
 
             m_Mp3ListData.paths.RemoveAt(idx);
 
-            StartCoroutine(BuildDataCoroutine());
+            RestartBuildData();
 
         }
 

@@ -192,10 +192,22 @@ namespace FMOD
 		internal MODE mode;
 		internal TAGTYPE tagType;
 		internal readonly List<KeyValuePair<string, IntPtr>> tags = new List<KeyValuePair<string, IntPtr>>();
+		internal readonly HashSet<IntPtr> intTags = new HashSet<IntPtr>();
 
 		internal void AddTag(string name, string value)
 		{
-			tags.Add(new KeyValuePair<string, IntPtr>(name, Marshal.StringToHGlobalAnsi(value)));
+			if (!string.IsNullOrEmpty(value))
+			{
+				tags.Add(new KeyValuePair<string, IntPtr>(name, Marshal.StringToHGlobalAnsi(value)));
+			}
+		}
+
+		internal void AddTag(string name, int value)
+		{
+			IntPtr data = Marshal.AllocHGlobal(sizeof(int));
+			Marshal.WriteInt32(data, value);
+			intTags.Add(data);
+			tags.Add(new KeyValuePair<string, IntPtr>(name, data));
 		}
 
 		internal void FreeTags()
@@ -205,6 +217,7 @@ namespace FMOD
 				Marshal.FreeHGlobal(tag.Value);
 			}
 			tags.Clear();
+			intTags.Clear();
 		}
 	}
 
@@ -331,14 +344,22 @@ namespace FMOD
 					{
 						obj.tagType = name.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase) ? TAGTYPE.ID3V2 : TAGTYPE.VORBISCOMMENT;
 					}
-					bool id3v2 = obj.tagType == TAGTYPE.ID3V2;
-					if (!string.IsNullOrEmpty(file.Tag.Title))
+					// Named as FMOD names them: ID3v2 frames TIT2/TRCK (frame text as stored), Vorbis comments
+					// TITLE/TRACKNUMBER, ID3v1 TITLE and TRACK as an integer.
+					TagLib.Id3v2.Tag id3 = file.GetTag(TagLib.TagTypes.Id3v2) as TagLib.Id3v2.Tag;
+					TagLib.Ogg.XiphComment xiph = file.GetTag(TagLib.TagTypes.Xiph) as TagLib.Ogg.XiphComment;
+					obj.AddTag(obj.tagType == TAGTYPE.ID3V2 ? "TIT2" : "TITLE", file.Tag.Title);
+					if (obj.tagType == TAGTYPE.ID3V2 && id3 != null)
 					{
-						obj.AddTag(id3v2 ? "TIT2" : "TITLE", file.Tag.Title);
+						obj.AddTag("TRCK", id3.GetTextAsString("TRCK"));
 					}
-					if (file.Tag.Track != 0)
+					else if (obj.tagType == TAGTYPE.VORBISCOMMENT && xiph != null)
 					{
-						obj.AddTag(id3v2 ? "TRCK" : "TRACK", file.Tag.Track.ToString());
+						obj.AddTag("TRACKNUMBER", xiph.GetFirstField("TRACKNUMBER"));
+					}
+					else if (obj.tagType == TAGTYPE.ID3V1 && file.Tag.Track != 0)
+					{
+						obj.AddTag("TRACK", (int)file.Tag.Track);
 					}
 				}
 			}
@@ -426,8 +447,8 @@ namespace FMOD
 		}
 
 		/// <summary>
-		/// The index-th tag called name (TITLE and TIT2, TRACK and TRCK name the same tag), or the
-		/// index-th tag of the sound when name is empty. Data is an ANSI string kept until release.
+		/// The index-th tag called name, or the index-th tag of the sound when name is empty. Data is
+		/// an ANSI string, or an int for an INT tag, kept until release.
 		/// </summary>
 		public RESULT getTag(string name, int index, out TAG tag)
 		{
@@ -437,37 +458,23 @@ namespace FMOD
 			{
 				return RESULT.ERR_INVALID_HANDLE;
 			}
-			string wanted = TagKey(name);
 			int found = 0;
 			foreach (KeyValuePair<string, IntPtr> entry in obj.tags)
 			{
-				if (wanted.Length > 0 && TagKey(entry.Key) != wanted)
+				if (!string.IsNullOrEmpty(name) && entry.Key != name)
 				{
 					continue;
 				}
 				if (found++ == index)
 				{
 					tag.type = obj.tagType;
-					tag.datatype = TAGDATATYPE.STRING;
+					tag.datatype = obj.intTags.Contains(entry.Value) ? TAGDATATYPE.INT : TAGDATATYPE.STRING;
 					tag.name = new StringWrapper(entry.Key);
 					tag.data = entry.Value;
 					return RESULT.OK;
 				}
 			}
 			return RESULT.ERR_TAGNOTFOUND;
-		}
-
-		private static string TagKey(string name)
-		{
-			if (name == "TIT2")
-			{
-				return "TITLE";
-			}
-			if (name == "TRCK")
-			{
-				return "TRACK";
-			}
-			return name ?? string.Empty;
 		}
 	}
 

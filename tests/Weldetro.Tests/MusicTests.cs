@@ -71,14 +71,16 @@ namespace Weldetro.Tests
 			}
 		}
 
-		/// <summary>A folder of two tagged tracks (a 20 s mp3, track 3 "Intro"; an 8 s ogg, track 7 "Outro") and a text file.</summary>
+		/// <summary>A folder of three tagged tracks (a 20 s mp3, track 3 "Intro"; an 8 s ogg, track 7 "Outro"; a 1 s upper-case LOUD.MP3, track 1 "Loud"), a text file and a non-audio .mp4.</summary>
 		private static string Music(string parent)
 		{
 			string dir = Path.Combine(parent, "music-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dir);
 			Mp3(Path.Combine(dir, "intro.mp3"), 20, "Intro", 3);
 			Ogg(Path.Combine(dir, "outro.ogg"), 8, "Outro", 7);
+			Mp3(Path.Combine(dir, "LOUD.MP3"), 1, "Loud", 1);
 			File.WriteAllText(Path.Combine(dir, "notes.txt"), "not music");
+			File.WriteAllText(Path.Combine(dir, "clip.mp4"), "not music");
 			return dir;
 		}
 
@@ -105,7 +107,8 @@ namespace Weldetro.Tests
 				Assert.InRange(player.getTrackLength(), 19900, 20000);
 				Assert.Equal("3 Intro", player.getIdTag());
 				Assert.Equal("Intro", player.getTagValue("TITLE"));
-				Assert.Equal("3", player.getTagValue("TRACK"));
+				// The track text as the frame stores it.
+				Assert.Equal("03", player.getTagValue("TRACK"));
 				player.setVolume(0.5f);
 				player.play();
 				game.Run(2f);
@@ -141,6 +144,29 @@ namespace Weldetro.Tests
 				UnityEngine.Object.Destroy(player.gameObject);
 				game.Step(1);
 				Assert.False(player.system.isValid());
+			}
+		}
+
+		[Fact]
+		public void TrackNumbersWithATotalOrStoredAsIntegersAreRead()
+		{
+			using (var game = new Game())
+			{
+				string dir = Music(game.folder), mp3 = Path.Combine(dir, "intro.mp3"), ogg = Path.Combine(dir, "outro.ogg");
+				game.Step(3);
+				var player = MP3Player.instance;
+				using (var f = TagLib.File.Create(mp3)) { f.Tag.TrackCount = 12; f.Save(); }
+				using (var f = TagLib.File.Create(ogg)) { ((TagLib.Ogg.XiphComment)f.GetTag(TagLib.TagTypes.Xiph)).SetField("TRACKNUMBER", "7/9"); f.Save(); }
+				player.Load(mp3);
+				Assert.Equal("3 Intro", player.getIdTag());
+				player.Load(ogg);
+				Assert.Equal("7 Outro", player.getIdTag());
+
+				// Only an ID3v1 tag, whose track is an integer.
+				using (var f = TagLib.File.Create(mp3)) { f.RemoveTags(TagLib.TagTypes.Id3v2); f.Save(); }
+				player.Load(mp3);
+				Assert.Equal("3 Intro", player.getIdTag());
+				Assert.Equal("3", player.getTagValue("TRACK"));
 			}
 		}
 
@@ -228,7 +254,7 @@ namespace Weldetro.Tests
 					list.AddPath(dir);
 					Assert.Contains("Building Mp3 data.", game.log);
 					game.Run(1f);
-					Assert.Equal(new[] { "3 Intro", "7 Outro" }, list.data.Select(d => d.track + " " + d.title).OrderBy(t => t));
+					Assert.Equal(new[] { "01 Loud", "03 Intro", "07 Outro" }, list.data.Select(d => d.track + " " + d.title).OrderBy(t => t));
 					Assert.Contains("outro.ogg", PlayerPrefs.GetString("mp3player_list_data"));
 					Assert.Equal(0, complete);
 					game.Run(3f);
@@ -254,13 +280,31 @@ namespace Weldetro.Tests
 					game.Step(5);
 					var list = Mp3PlayerListData.instance;
 					Assert.Equal(new[] { dir }, list.paths);
-					Assert.Equal(2, list.data.Count);
+					Assert.Equal(3, list.data.Count);
 				}
 			}
 			finally
 			{
 				Mp3PlayerListData.buildDataComplete -= counter;
 				Directory.Delete(parent, true);
+			}
+		}
+
+		[Fact]
+		public void AddingAFolderDuringARebuildListsEachTrackOnce()
+		{
+			using (var game = new Game())
+			{
+				string first = Music(game.folder), second = Music(game.folder);
+				game.Step(5);
+				var list = Mp3PlayerListData.instance;
+				list.AddPath(first);
+				game.Step(2);
+				list.AddPath(second);
+				game.Run(5f);
+				Assert.Equal(6, list.data.Select(d => d.filePath).Distinct().Count());
+				Assert.Equal(6, list.data.Count);
+				Assert.DoesNotContain(game.log, l => l.Contains("Exception"));
 			}
 		}
 
@@ -274,10 +318,10 @@ namespace Weldetro.Tests
 				game.Step(5);
 				var list = Mp3PlayerListData.instance;
 				Assert.Equal(new[] { dir }, list.paths);
-				Assert.Equal(new[] { "Intro", "Outro" }, list.data.Select(d => d.title).OrderBy(t => t));
+				Assert.Equal(new[] { "Intro", "Loud", "Outro" }, list.data.Select(d => d.title).OrderBy(t => t));
 				var saved = JsonUtility.FromJson<Mp3PlayerListData.Mp3ListData>(PlayerPrefs.GetString("mp3player_list_data"));
 				Assert.Equal(new[] { dir }, saved.paths);
-				Assert.Equal(2, saved.data.Count);
+				Assert.Equal(3, saved.data.Count);
 			}
 		}
 
