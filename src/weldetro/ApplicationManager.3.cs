@@ -172,10 +172,11 @@ namespace weldetro
 								pilotObject.transform.rotation = rot2;
 							}
 							
-							// Velocities get the same z negation as positions, so they stay in the
-							// same frame as pilotObject.
+							// Velocities get the same z mirror as the pose, so they stay in the same
+							// frame as pilotObject: the linear velocity negates z as positions do, the
+							// angular velocity negates x and y as rotations do.
 							var linVel = new Vector3(modelData.linearVelocity.x,modelData.linearVelocity.y,-modelData.linearVelocity.z);
-							var angVel = new Vector3(modelData.angularVelocity.x,modelData.angularVelocity.y,-modelData.angularVelocity.z);
+							var angVel = new Vector3(-modelData.angularVelocity.x,-modelData.angularVelocity.y,modelData.angularVelocity.z);
 							this.modelController.linearVelocity = linVel;
 							this.modelController.angularVelocity = angVel;
 						}
@@ -355,8 +356,7 @@ namespace weldetro
 									UIManager ui = UIManager.instance;
 									if (!ui.fixedWingDialog.dialog.visible)
 									{
-										//click on airframe editor button
-										ui.modelEditor.dialog.Show();
+										ui.fixedWingDialog.dialog.Show();
 									}
 								}
 								
@@ -451,13 +451,13 @@ namespace weldetro
 												{
 													// With no ModelStart in the scene, the logo is
 													// placed 900 units down +z from the origin.
-													// Otherwise it goes 30 units ahead along the start
-													// orientation.
+													// Otherwise it goes 30 units ahead of the start
+													// point along the start orientation.
 													go.transform.position = Vector3.forward * 900.0f;
 												}
 												else
 												{
-													go.transform.position = modelStart.transform.rotation * Vector3.forward * 30.0f;
+													go.transform.position = modelStart.transform.position + modelStart.transform.rotation * Vector3.forward * 30.0f;
 													go.transform.rotation = modelStart.transform.rotation;
 												}
 											}

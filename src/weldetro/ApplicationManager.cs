@@ -269,7 +269,7 @@ public partial class ApplicationManager : FBBehaviour {
 			transmitter.ReadDatabase();
 		}
 		catch (Exception trace) {
-			Debug.LogError(trace.StackTrace);
+			Debug.LogException(trace);
 		}
 	}
 

@@ -226,10 +226,19 @@ namespace weldetro
     // fade in
     public void FadeIn()
     {
+      bool wasVisible = visible;
       Show();
 
-      isShowing = true;
-      StartCoroutine(FadeInCoroutine(fadeSpeed));
+      // A dialog that fades on show is faded in by Show (when hidden), which reports it visible once
+      // faded; any other dialog Show has reported visible already, so its fade here reports nothing.
+      if (!fadeOnShow || !wasVisible)
+      {
+        isShowing = true;
+      }
+      if (!fadeOnShow)
+      {
+        StartCoroutine(FadeInCoroutine(fadeSpeed));
+      }
     }
 
     // fade out
@@ -251,8 +260,8 @@ namespace weldetro
         col.a += Time.deltaTime * speed;
         m_FadeImage.color = col;
         yield return null;
-        // report the dialog as visible once fully faded in
-        if (col.a >= m_MaxFadeAlpha)
+        // report the dialog as visible once fully faded in, where Show left the report to the fade
+        if (fadeOnShow && col.a >= m_MaxFadeAlpha)
         {
           dialog_data dialogData = new dialog_data();
           dialogData.name = m_DialogName;

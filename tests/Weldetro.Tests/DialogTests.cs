@@ -93,6 +93,13 @@ namespace Weldetro.Tests
 				dialog.Hide();
 				game.Run(1f);
 				Assert.Equal(new[] { "hud:1", "hud:0", "hud:0" }, DialogEvents(game));
+
+				// FadeIn runs Show's fade alone: one report once faded.
+				dialog.FadeIn();
+				Assert.True(dialog.isShowing);
+				game.Run(1f);
+				Assert.False(dialog.isShowing);
+				Assert.Equal(new[] { "hud:1", "hud:0", "hud:0", "hud:1" }, DialogEvents(game));
 			}
 		}
 
@@ -108,6 +115,8 @@ namespace Weldetro.Tests
 				game.Run(1f);
 				Assert.False(dialog.isShowing);
 				Assert.True(dialog.visible);
+				// Show has reported the dialog visible; the fade after it reports nothing more.
+				Assert.Equal(new[] { "hud:1" }, DialogEvents(game));
 				game.core.postedEvents.Clear();
 
 				dialog.FadeOut();

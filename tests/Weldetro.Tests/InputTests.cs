@@ -70,8 +70,8 @@ namespace Weldetro.Tests
 				Assert.True(game.core.enableDebugDisplay);
 
 				Press(game, KeyCode.F, shift: true, control: true);
-				Assert.True(ui.modelEditor.dialog.visible);
-				ui.modelEditor.dialog.Hide();
+				Assert.True(ui.fixedWingDialog.dialog.visible);
+				Assert.False(ui.modelEditor.dialog.visible);
 				Press(game, KeyCode.M, shift: true);
 				Assert.True(ui.modelEditor.dialog.visible);
 
@@ -260,12 +260,15 @@ namespace Weldetro.Tests
 				state.modelData.position = new WeldetroVec { x = 1, y = 2, z = 3 };
 				state.modelData.orientation = new WeldetroVec { x = 0.1f, y = 0.2f, z = 0.3f, w = 0.9f };
 				state.modelData.linearVelocity = new WeldetroVec { x = 4, y = 5, z = 6 };
+				state.modelData.angularVelocity = new WeldetroVec { x = 7, y = 8, z = 9 };
 				state.modelData.isVisible = 1;
 				game.core.weldetroState = state;
 				game.Step();
 				Assert.Equal(new Vector3(1, 2, -3), mc.transform.position);
 				Assert.Equal(new Quaternion(-0.1f, -0.2f, 0.3f, 0.9f), mc.transform.rotation);
 				Assert.Equal(new Vector3(4, 5, -6), mc.linearVelocity);
+				// An angular velocity is mirrored as the rotation is: x and y negated.
+				Assert.Equal(new Vector3(-7, -8, 9), mc.angularVelocity);
 				Assert.True(mc.modelGameObject.activeSelf);
 
 				// An axis of 100000 or more is dropped, position and rotation each on its own.
