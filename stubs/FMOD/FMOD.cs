@@ -191,14 +191,13 @@ namespace FMOD
 		internal uint lengthMs;
 		internal MODE mode;
 		internal TAGTYPE tagType;
-		internal readonly List<KeyValuePair<string, IntPtr>> tags = new List<KeyValuePair<string, IntPtr>>();
-		internal readonly HashSet<IntPtr> intTags = new HashSet<IntPtr>();
+		internal readonly List<(string name, TAGDATATYPE datatype, IntPtr data)> tags = new List<(string name, TAGDATATYPE datatype, IntPtr data)>();
 
 		internal void AddTag(string name, string value)
 		{
 			if (!string.IsNullOrEmpty(value))
 			{
-				tags.Add(new KeyValuePair<string, IntPtr>(name, Marshal.StringToHGlobalAnsi(value)));
+				tags.Add((name, TAGDATATYPE.STRING, Marshal.StringToHGlobalAnsi(value)));
 			}
 		}
 
@@ -206,18 +205,16 @@ namespace FMOD
 		{
 			IntPtr data = Marshal.AllocHGlobal(sizeof(int));
 			Marshal.WriteInt32(data, value);
-			intTags.Add(data);
-			tags.Add(new KeyValuePair<string, IntPtr>(name, data));
+			tags.Add((name, TAGDATATYPE.INT, data));
 		}
 
 		internal void FreeTags()
 		{
-			foreach (KeyValuePair<string, IntPtr> tag in tags)
+			foreach (var tag in tags)
 			{
-				Marshal.FreeHGlobal(tag.Value);
+				Marshal.FreeHGlobal(tag.data);
 			}
 			tags.Clear();
-			intTags.Clear();
 		}
 	}
 
@@ -459,18 +456,18 @@ namespace FMOD
 				return RESULT.ERR_INVALID_HANDLE;
 			}
 			int found = 0;
-			foreach (KeyValuePair<string, IntPtr> entry in obj.tags)
+			foreach (var entry in obj.tags)
 			{
-				if (!string.IsNullOrEmpty(name) && entry.Key != name)
+				if (!string.IsNullOrEmpty(name) && entry.name != name)
 				{
 					continue;
 				}
 				if (found++ == index)
 				{
 					tag.type = obj.tagType;
-					tag.datatype = obj.intTags.Contains(entry.Value) ? TAGDATATYPE.INT : TAGDATATYPE.STRING;
-					tag.name = new StringWrapper(entry.Key);
-					tag.data = entry.Value;
+					tag.datatype = entry.datatype;
+					tag.name = new StringWrapper(entry.name);
+					tag.data = entry.data;
 					return RESULT.OK;
 				}
 			}
