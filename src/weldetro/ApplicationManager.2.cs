@@ -142,11 +142,9 @@ namespace weldetro
 			{
 				// The camera position is always sent from cameraStartPosition, even when no
 				// ModelStart was found and the value carries over from the previous scene.
-				Vector3 pos = cameraStartPosition;
-				cameraPos.x = pos.x;
+				cameraPos.x = cameraStartPosition.x;
 				{
-					Vector3 pos2 = cameraStartPosition;
-					cameraPos.y = pos2.y;
+					cameraPos.y = cameraStartPosition.y;
 					cameraPos.z = cameraStartPosition.z;
 					if(m_EnableDLL)
 						pluginManager.SetCameraPosition (cameraPos);
@@ -232,12 +230,9 @@ namespace weldetro
 
                 if (m_EnableDLL)
                 {
-                    Vector3 pos = cameraStartPosition;
-                    cameraData.x = pos.x;
-                    Vector3 pos2 = cameraStartPosition;
-                    cameraData.y = pos2.y;
-                    Vector3 pos3 = cameraStartPosition;
-                    cameraData.z = pos3.z;
+                    cameraData.x = cameraStartPosition.x;
+                    cameraData.y = cameraStartPosition.y;
+                    cameraData.z = cameraStartPosition.z;
                     pluginManager.SetCameraPosition(cameraData);
                 }
 
@@ -278,7 +273,7 @@ namespace weldetro
 				bool simple_lighting = GetSettingAsBool("simple_lighting", false);;
 				if(PlayerPrefs.HasKey("simple_lighting"))
 				{
-					simple_lighting = PlayerPrefs.GetInt("simple_lighting", 0) == 1 ? true : false;
+					simple_lighting = PlayerPrefs.GetInt("simple_lighting", 0) == 1;
 				}
 				// A quality value not listed in the switch leaves the global LOD unchanged from
 				// before.
