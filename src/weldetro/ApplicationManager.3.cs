@@ -46,24 +46,21 @@ namespace weldetro
 				// Nothing is read from the plugin until it is loaded, enabled and initialised. Any
 				// exception is logged and the frame is skipped, so the per-frame update never
 				// propagates an error.
-				bool flag = this.pluginManager.isLoaded && this.m_EnableDLL && this.m_IsInitialised;
-				if (flag)
+				if (this.pluginManager.isLoaded && this.m_EnableDLL && this.m_IsInitialised)
 				{
 					var currentAppState = this.applicationState;
 					this.pluginManager.GetCurrentState(ref this.m_WeldetroState);
-					var temp_current_weldetro_state = this.m_WeldetroState;
+					var currentState = this.m_WeldetroState;
 					
 					// The plugin reports its flags as bytes, and only exactly 1 counts as true.
-					this.isModelLoading = ((temp_current_weldetro_state.isModelLoading == (byte)1) ? true : false);
+					this.isModelLoading = currentState.isModelLoading == 1;
 					// A model is never ready while it is still loading, or when no controller
 					// exists, even if the plugin says it is.
-					bool flag2 = !this.isModelLoading;
-					if (flag2)
+					if (!this.isModelLoading)
 					{
-						bool flag3 = this.modelController;
-						if (flag3)
+						if (this.modelController)
 						{
-							this.isModelReady = ((temp_current_weldetro_state.modelData.isReady == (byte)1) ? true : false);
+							this.isModelReady = currentState.modelData.isReady == 1;
 						}
 						else
 						{
@@ -75,18 +72,18 @@ namespace weldetro
 						this.isModelReady = false;
 					}
 
-					this.isSceneLoading = ((temp_current_weldetro_state.isSceneLoading == (byte)1) ? true : false);
+					this.isSceneLoading = currentState.isSceneLoading == 1;
 					
 					if (currentAppState == WeldetroTypes.ApplicationState.WELDETRO_STATE_PLAYBACK)
 					{
 						var cm = CameraManager.instance;
 						if(cm)
 						{
-							WeldetroVec vecTempCameraPos = temp_current_weldetro_state.cameraData.transform.position;
-							WeldetroVec vecTempCameraRot = temp_current_weldetro_state.cameraData.transform.orientation;
-							var upVec = temp_current_weldetro_state.cameraData.up;
-							var forwardVec = temp_current_weldetro_state.cameraData.forward;
-							var rightVec = temp_current_weldetro_state.cameraData.right;
+							WeldetroVec vecTempCameraPos = currentState.cameraData.transform.position;
+							WeldetroVec vecTempCameraRot = currentState.cameraData.transform.orientation;
+							var upVec = currentState.cameraData.up;
+							var forwardVec = currentState.cameraData.forward;
+							var rightVec = currentState.cameraData.right;
 
 							// Plugin coordinates are flipped to Unity's left-handed frame by
 							// negating z. Example: plugin (1, 2, 3) becomes Unity (1, 2, -3).
@@ -109,7 +106,7 @@ namespace weldetro
 						
 						// The camera mask is refreshed on every frame in which a model or scene is
 						// loading, but never in spectator mode.
-						if (temp_current_weldetro_state.isModelLoading == 1 || temp_current_weldetro_state.isSceneLoading == 1)
+						if (currentState.isModelLoading == 1 || currentState.isSceneLoading == 1)
 						{
 							this.UpdateCameraMask();
 						}
@@ -117,7 +114,7 @@ namespace weldetro
 					}
 					
 
-					var modelData = temp_current_weldetro_state.modelData;
+					var modelData = currentState.modelData;
 					var vecTempPosition = modelData.position;
 					var vecTempOrientation = modelData.orientation;
 					
@@ -146,7 +143,7 @@ namespace weldetro
 						}
 						else
 						{
-							modelController.SetVisible(modelData.isVisible == (byte)1 ? true : false);
+							modelController.SetVisible(modelData.isVisible == 1);
 						}
 					}
 					
@@ -191,8 +188,7 @@ namespace weldetro
 
 		private void UpdateModel()
 		{
-			bool isEnabled = this.m_EnableDLL;
-			if (isEnabled)
+			if (this.m_EnableDLL)
 			{
 				WeldetroVec pos = this.pluginManager.GetModelPosition();
 				WeldetroVec rot = this.pluginManager.GetModelOrientation();
@@ -203,7 +199,7 @@ namespace weldetro
 					modelEntityController.setRotation(rot);
 					{
 						WeldetroModelData modelData = this.pluginManager.GetModelData(0);
-						modelEntityController.SetVisible(modelData.isVisible == (byte)1 ? true : false);
+						modelEntityController.SetVisible(modelData.isVisible == 1);
 					}
 				}
 			}
@@ -231,12 +227,12 @@ namespace weldetro
 					if (leftMouseButtonStatus)
 					{
 						// its now button pressed
-						this.pluginManager.MousePressed((float)this.mousePosition.x, (float)(Screen.height - this.mousePosition.y), 0);
+						this.pluginManager.MousePressed(this.mousePosition.x, Screen.height - this.mousePosition.y, 0);
 					}
 					else
 					{
 						// released
-						this.pluginManager.MouseReleased((float)this.mousePosition.x, (float)(Screen.height - this.mousePosition.y), 0);
+						this.pluginManager.MouseReleased(this.mousePosition.x, Screen.height - this.mousePosition.y, 0);
 					}
 					// The new state is stored only after the event is sent, so the next call
 					// compares against what the plugin has seen.
@@ -251,12 +247,12 @@ namespace weldetro
 					if (rightMouseButtonStatus)
 					{
 						// its now button pressed
-						this.pluginManager.MousePressed((float)this.mousePosition.x, (float)(Screen.height - this.mousePosition.y), 1);
+						this.pluginManager.MousePressed(this.mousePosition.x, Screen.height - this.mousePosition.y, 1);
 					}
 					else
 					{
 						// released
-						this.pluginManager.MouseReleased((float)this.mousePosition.x, (float)(Screen.height - this.mousePosition.y), 1);
+						this.pluginManager.MouseReleased(this.mousePosition.x, Screen.height - this.mousePosition.y, 1);
 					}
 					this.isRightMouseButtonPressed = rightMouseButtonStatus;
 				}
@@ -270,8 +266,7 @@ namespace weldetro
 				if (this.m_EnableDLLInput && this.m_EnableMouseInput)
 				{
 					var mousePosition = new Vector2I((int)Input.mousePosition.x, (int)Input.mousePosition.y);
-					bool flag2 = this.mousePosition.x != mousePosition.x || this.mousePosition.y != mousePosition.y;
-					if (flag2)
+					if (this.mousePosition.x != mousePosition.x || this.mousePosition.y != mousePosition.y)
 					{
 						bool leftMouseButtonState = Input.GetMouseButton(0);
 						bool rightMouseButtonState = Input.GetMouseButton(1);
@@ -283,8 +278,8 @@ namespace weldetro
 						var deltaMousePosition = new Vector2I((mousePosition.x - this.mousePosition.x),(mousePosition.y - this.mousePosition.y));
 						if (this.m_EnableDLL)
 						{
-							this.pluginManager.MouseMoved((float)mousePosition.x, (float)(Screen.height - mousePosition.y), 
-														(float)deltaMousePosition.x, (float)(-deltaMousePosition.y),
+							this.pluginManager.MouseMoved(mousePosition.x, Screen.height - mousePosition.y, 
+														deltaMousePosition.x, -deltaMousePosition.y,
 														leftMouseButtonState, rightMouseButtonState, middleMouseButtonState);
 						}
 						TriggerUserInteractionEvent();
@@ -310,8 +305,7 @@ namespace weldetro
 		/// </summary>
 		private void UpdateModelComponents()
 		{
-			bool isEnabled = this.m_EnableDLL;
-			if (isEnabled)
+			if (this.m_EnableDLL)
 			{
 				int modelID = 0;
 				int numTransforms = this.pluginManager.GetNumModelTransforms(modelID);
@@ -326,8 +320,7 @@ namespace weldetro
 		private void OnGUI()
 		{
 			Event current = Event.current;
-			bool flag = this.m_EnableDLL;
-			if (flag)
+			if (this.m_EnableDLL)
 			{
 				switch (current.type)
 				{
@@ -347,7 +340,7 @@ namespace weldetro
 							{
 								if (current.control && current.shift && current.keyCode == KeyCode.D)
 								{
-									GLDebug.instance.displayLines = GLDebug.instance.displayLines?false:true;
+									GLDebug.instance.displayLines = !GLDebug.instance.displayLines;
 									m_IsDebugLineEnabled = !m_IsDebugLineEnabled;
 								}
 								
@@ -508,7 +501,7 @@ namespace weldetro
 								{
 									var t = Transmitter.instance;
 									var fn = t.GetTransmitterFunction("ThrottleHold");
-									fn.SetKeyActive(fn.IsKeyActive()? false : true);
+									fn.SetKeyActive(!fn.IsKeyActive());
 								}
 								else if (current.keyCode == KeyCode.I)
 								{
@@ -538,7 +531,7 @@ namespace weldetro
 									// W acts as the workshop toggle only on a qwerty setting, and
 									// Z only on azerty. With the setting missing, neither key does
 									// anything.
-									bool isQwertyLayout = DatabaseManager.instance.GetSetting("keyboard",string.Empty) == "qwerty" ? true : false;
+									bool isQwertyLayout = DatabaseManager.instance.GetSetting("keyboard",string.Empty) == "qwerty";
 									if (isQwertyLayout)
 									{
 										if (this.applicationState == WeldetroTypes.ApplicationState.WELDETRO_STATE_FLIGHT)
@@ -554,7 +547,7 @@ namespace weldetro
 								
 								if (current.keyCode == KeyCode.Z)
 								{
-									bool isAzertyLayout = DatabaseManager.instance.GetSetting("keyboard",string.Empty) == "azerty" ? true : false;
+									bool isAzertyLayout = DatabaseManager.instance.GetSetting("keyboard",string.Empty) == "azerty";
 									if (isAzertyLayout)
 									{
 										if (this.applicationState == WeldetroTypes.ApplicationState.WELDETRO_STATE_FLIGHT)
@@ -660,7 +653,7 @@ namespace weldetro
 							if (this.m_EnableMouseInput)
 							{
 								this.TriggerUserInteractionEvent();
-								this.pluginManager.MouseWheel((float)current.delta.x, (float)current.delta.y);	
+								this.pluginManager.MouseWheel(current.delta.x, current.delta.y);	
 							}
 						}
 						
@@ -860,7 +853,7 @@ namespace weldetro
 					// velocities zeroed. Other models are reset by the plugin. If
 					// referenceModelSetupData is null this throws and is logged, and the camera
 					// reset is then skipped.
-					if (modelAvatar.referenceModelSetupData.physicsType == weldetro.Model.ModelPhysicsType.E_MODEL_PHYSICS_TYPE_PLANE_CSHARP)
+					if (modelAvatar.referenceModelSetupData.physicsType == Model.ModelPhysicsType.E_MODEL_PHYSICS_TYPE_PLANE_CSHARP)
 					{
 						mc.transform.position = modelStartPosition + Vector3.up * 5.0f;
 						mc.transform.rotation = Quaternion.identity;
@@ -915,8 +908,7 @@ namespace weldetro
 		{
 			try
 			{
-                bool flag2 = this.m_EnableDLL && this.m_IsInitialised;
-				if (flag2)
+				if (this.m_EnableDLL && this.m_IsInitialised)
 				{
 					return pluginManager.GetActorData(iActorId);
 				}
@@ -1173,7 +1165,7 @@ namespace weldetro
 			// The one-second wait lets the loading dialog appear before SetupPlugin runs.
 			yield return new WaitForSeconds(1f);
 			SetupPlugin (false, -1);
-			ApplicationManager appMgr = weldetro.ApplicationManager.instance;
+			ApplicationManager appMgr = ApplicationManager.instance;
 			PluginEvent pe = new PluginEvent ();
 			if (appMgr)
 			{
