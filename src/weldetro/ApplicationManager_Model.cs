@@ -34,7 +34,7 @@ namespace weldetro
 					// This is a separate if and not part of the else-if chain below, so a
 					// "unitsspeed" name is also tested against the rest of the chain. Any value
 					// other than "mph" selects the second unit.
-					speedUnits = (ESpeedUnits)((value == "mph") ? 0 : 1);
+					speedUnits = (value == "mph") ? ESpeedUnits.E_SPEED_UNITS_MPH : ESpeedUnits.E_SPEED_UNITS_KPH;
 				}
                 if(name == "rotor_disc_blur")
                 {
@@ -114,8 +114,8 @@ namespace weldetro
 						}
 					}
 
-					RealtimeReflection[] arrayOf = GameObject.FindObjectsOfType(typeof(RealtimeReflection)) as RealtimeReflection[];
-					foreach (RealtimeReflection r in arrayOf) {
+					RealtimeReflection[] reflections = GameObject.FindObjectsOfType(typeof(RealtimeReflection)) as RealtimeReflection[];
+					foreach (RealtimeReflection r in reflections) {
 						r.isResetNeeded = true;
 					}
 				} 
@@ -130,8 +130,8 @@ namespace weldetro
 							Screen.fullScreen = isFS;
 						}
 					}
-					RealtimeReflection[] arrayOf = GameObject.FindObjectsOfType(typeof(RealtimeReflection)) as RealtimeReflection[];
-					foreach (RealtimeReflection r in arrayOf) {
+					RealtimeReflection[] reflections = GameObject.FindObjectsOfType(typeof(RealtimeReflection)) as RealtimeReflection[];
+					foreach (RealtimeReflection r in reflections) {
 						r.isResetNeeded = true;
 					}
 					
@@ -182,12 +182,12 @@ namespace weldetro
 					UpdateCameraSaturation ();
 				} else if (name == "sceneryGamma") {
 					int val = int.Parse (value);
-					float nv = (float)val / 100.0f;
+					float nv = val / 100.0f;
 					brightness = nv;
 					UpdateCameraBrightness ();
 				} else if (name == "contrast") {
 					int val = int.Parse (value);
-					float nv = (float)val / 100.0f;
+					float nv = val / 100.0f;
 					contrast = nv;
 					UpdateCameraBrightness ();
 				} else if (name == "smokequality") {
@@ -200,9 +200,9 @@ namespace weldetro
 					else if (value == "none")
 						smokeQuality = WeldetroTypes.ESmokeQuality.E_SMOKE_QUALITY_OFF;
 				} else if (name == "wbroom") {
-					workbenchRoomEnabled = (value == "on") ? true : false;
+					workbenchRoomEnabled = value == "on";
 				} else if (name == "wbreflection") {
-					workbenchRefelectionEnable = (value == "on") ? true : false;
+					workbenchRefelectionEnable = value == "on";
 				} else if(name ==  "videoresolution"){
 					// Expects "WIDTHxHEIGHT", so "1920x1080" gives (1920, 1080). A value with no
 					// 'x' leaves the selection unchanged.
