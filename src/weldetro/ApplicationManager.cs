@@ -268,8 +268,8 @@ public partial class ApplicationManager : FBBehaviour {
 			var transmitter = Transmitter.instance;
 			transmitter.ReadDatabase();
 		}
-		catch (Exception trace) {
-			Debug.LogException(trace);
+		catch (Exception e) {
+			Debug.LogException(e);
 		}
 	}
 
@@ -548,9 +548,9 @@ public partial class ApplicationManager : FBBehaviour {
 				var camera = cameraManager.currentCamera;
 				if (camera) {
 					camera.transform.SetParent(null, true);
-					var g = camera.GetComponent<CameraController>();
-					if (g) {
-						g.enabled = false;
+					var cameraController = camera.GetComponent<CameraController>();
+					if (cameraController) {
+						cameraController.enabled = false;
 					}
 				}
 
