@@ -31,24 +31,24 @@ public class ObjectExtrapolation : Photon.MonoBehaviour
 	{
 		if (stream.isWriting)
 		{
-			Vector3 vector3 = base.transform.localPosition;
-			Quaternion quaternion = base.transform.localRotation;
-			stream.Serialize(ref vector3);
-			stream.Serialize(ref quaternion);
+			Vector3 localPos = base.transform.localPosition;
+			Quaternion localRot = base.transform.localRotation;
+			stream.Serialize(ref localPos);
+			stream.Serialize(ref localRot);
 			return;
 		}
 		
-		Vector3 vector31 = Vector3.zero;
-		Quaternion quaternion1 = Quaternion.identity;
-		stream.Serialize(ref vector31);
-		stream.Serialize(ref quaternion1);
+		Vector3 receivedPos = Vector3.zero;
+		Quaternion receivedRot = Quaternion.identity;
+		stream.Serialize(ref receivedPos);
+		stream.Serialize(ref receivedRot);
 		// This is the velocity between updates. For example, 2 units moved in 0.5 seconds gives 4
 		// units per second.
-		this.lastMovement = (vector31 - this.latestCorrectPos) / (Time.time - this.lastTime);
+		this.lastMovement = (receivedPos - this.latestCorrectPos) / (Time.time - this.lastTime);
 		this.lastMovementRot = this.latestCorrectRot;
 		this.lastTime = Time.time;
-		this.latestCorrectPos = vector31;
-		this.latestCorrectRot = quaternion1;
+		this.latestCorrectPos = receivedPos;
+		this.latestCorrectRot = receivedRot;
 		base.transform.localPosition = this.latestCorrectPos;
 	}
 
