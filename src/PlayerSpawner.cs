@@ -22,8 +22,8 @@ public class PlayerSpawner : MonoBehaviour
     public void CreateLocalPlayer(Team team)
     {
         // The team is sent as an int so every client receives it in the instantiation data.
-        object[] objArray1 = new object[] { (int)team };
-        GameObject ship = PhotonNetwork.Instantiate("Ship", Vector3.zero, Quaternion.identity, 0, objArray1);
+        object[] instantiationData = new object[] { (int)team };
+        GameObject ship = PhotonNetwork.Instantiate("Ship", Vector3.zero, Quaternion.identity, 0, instantiationData);
     }
 
     #endregion
