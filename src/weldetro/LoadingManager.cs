@@ -119,10 +119,10 @@ namespace weldetro
         [SerializeField] public  LoadSceneMode            loadSceneMode;
         [SerializeField] private bool                   m_IsInitialLoad;
         [SerializeField] private bool                   m_IsModelReady;
-        [SerializeField] private LoadingState           m_LoadingState = global::weldetro.LoadingManager.LoadingState.None;
-        [SerializeField] private SceneLoadingState      m_SceneLoadingState = global::weldetro.LoadingManager.SceneLoadingState.None;
-        [SerializeField] private ModelLoadingState      m_ModelLoadingState = global::weldetro.LoadingManager.ModelLoadingState.None;
-        [SerializeField] private ReloadingState         m_ReloadingState = global::weldetro.LoadingManager.ReloadingState.None;
+        [SerializeField] private LoadingState           m_LoadingState = LoadingState.None;
+        [SerializeField] private SceneLoadingState      m_SceneLoadingState = SceneLoadingState.None;
+        [SerializeField] private ModelLoadingState      m_ModelLoadingState = ModelLoadingState.None;
+        [SerializeField] private ReloadingState         m_ReloadingState = ReloadingState.None;
         [SerializeField] private List<AssetBundle>      m_ModelAssetBundles = new List<AssetBundle>();
         [SerializeField] private AssetBundle      m_ShadersBundle;
         [SerializeField] private AssetBundle      m_WallpapersBundle;
@@ -153,7 +153,7 @@ namespace weldetro
         {
             get
             {
-                if (_instance == null) _instance = FindObjectOfType<global::weldetro.LoadingManager>();
+                if (_instance == null) _instance = FindObjectOfType<LoadingManager>();
                 return _instance;
             }
         }
@@ -953,8 +953,8 @@ namespace weldetro
                                 // ModelReset.
                                 string arg1 = (applicationManager.applicationState ==
                                                ApplicationState.WELDETRO_STATE_FLIGHT
-                                    ? 5
-                                    : 6).ToString();
+                                    ? (int)Model.ModelStates.MODEL_STATE_FLIGHT
+                                    : (int)Model.ModelStates.MODEL_STATE_WORKBENCH).ToString();
                                 pluginEvent.arg1               = arg1;
                                 applicationManager.SendPluginEvent("setModelState", pluginEvent);                       
                             }
@@ -1198,8 +1198,7 @@ namespace weldetro
                         // A reference selection takes precedence over the user and workbench
                         // flags. Here arg2 is "true"; the user-model scene branch below sends
                         // "false".
-                        var selectReferenceModel = selectedReferenceModel;
-                        if (selectReferenceModel == true)
+                        if (selectedReferenceModel == true)
                         {
                             if (applicationManager)
                             {
@@ -1214,8 +1213,7 @@ namespace weldetro
                             // Reached when neither a reference nor a user model is selected. The
                             // model is added to the core from the reference database by id and
                             // name.
-                            var selectWorkbench = selectedWorkbench;
-                            if (selectWorkbench == true)
+                            if (selectedWorkbench == true)
                             {
                                 UIManager ui = UIManager.instance;
                                 // At the start menu the model is added and the menu's workshop
@@ -1384,8 +1382,8 @@ namespace weldetro
                             PluginEvent pluginEvent = new PluginEvent();
                             string arg1 = (applicationManager.applicationState ==
                                            ApplicationState.WELDETRO_STATE_FLIGHT
-                                ? 5
-                                : 6).ToString();
+                                ? (int)Model.ModelStates.MODEL_STATE_FLIGHT
+                                : (int)Model.ModelStates.MODEL_STATE_WORKBENCH).ToString();
                             pluginEvent.arg1               = arg1;
                             applicationManager.SendPluginEvent("setModelState", pluginEvent);
 
@@ -1603,8 +1601,7 @@ namespace weldetro
                         // selectModel is sent here without arg2.
                         if (selectedUserModel == false)
                         {
-                            var selectWorkbench = selectedWorkbench;
-                            if (selectWorkbench == true)
+                            if (selectedWorkbench == true)
                             {
                                 UIManager ui = UIManager.instance;
                                 if (ui.isStartMenu)
@@ -1767,8 +1764,8 @@ namespace weldetro
                             PluginEvent pluginEvent = new PluginEvent();
                             string arg1 = (applicationManager.applicationState ==
                                            ApplicationState.WELDETRO_STATE_FLIGHT
-                                ? 5
-                                : 6).ToString();
+                                ? (int)Model.ModelStates.MODEL_STATE_FLIGHT
+                                : (int)Model.ModelStates.MODEL_STATE_WORKBENCH).ToString();
                             // Flight sends "5" and workbench sends "6" as the setModelState
                             // argument.
                             pluginEvent.arg1               = arg1;
@@ -2095,8 +2092,8 @@ namespace weldetro
                             PluginEvent pluginEvent = new PluginEvent();
                             string arg1 = (applicationManager.applicationState ==
                                            ApplicationState.WELDETRO_STATE_FLIGHT
-                                ? 5
-                                : 6).ToString();
+                                ? (int)Model.ModelStates.MODEL_STATE_FLIGHT
+                                : (int)Model.ModelStates.MODEL_STATE_WORKBENCH).ToString();
                             pluginEvent.arg1               = arg1;
                             applicationManager.SendPluginEvent("setModelState", pluginEvent);
 
@@ -2775,7 +2772,7 @@ namespace weldetro
                 selectedSceneId      = sceneId;
                 selectedModelName    = String.Empty;
                 selectedReferenceModel        = bReferenceModel;
-                selectedUserModel        = bReferenceModel == true ? false : true;
+                selectedUserModel        = !bReferenceModel;
                 selectedWorkbench    = applicationManager.applicationState == ApplicationState.WELDETRO_STATE_WORK_BENCH;
                 selectedSceneName =  databaseManager.GetSceneNameFromId(sceneId);
 
@@ -3150,9 +3147,7 @@ namespace weldetro
                         if (modelControllerView)
                         {
                             PhotonView
-                                photonView = PhotonView.Get(modelControllerView)
-                                                as
-                                                PhotonView;
+                                photonView = PhotonView.Get(modelControllerView);
                             if (photonView &&
                                 photonView
                                     .isMine)
@@ -3366,7 +3361,7 @@ namespace weldetro
                     {
                         PhotonView
                             photonView = PhotonView.Get(
-                                modelControllerView) as PhotonView;
+                                modelControllerView);
                         if (photonView && photonView.isMine)
                         {
                             applicationManager.OnModelLoaded();
