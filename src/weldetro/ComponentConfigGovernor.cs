@@ -240,18 +240,18 @@ namespace weldetro
                 {
                     foreach (json.rows r in q.rows)
                     {
-                        string wmValue = Util.GetFieldValue(r, "FlEqGovMode");
-                        if (!string.IsNullOrEmpty(wmValue))
+                        string fieldValue = Util.GetFieldValue(r, "FlEqGovMode");
+                        if (!string.IsNullOrEmpty(fieldValue))
                         {
                             // int.Parse throws on a non-numeric stored mode, and nothing in Setup
                             // catches it.
-                            m_GovernorModeDropdown.value = int.Parse(wmValue);
+                            m_GovernorModeDropdown.value = int.Parse(fieldValue);
                         }
 
-                        wmValue = Util.GetFieldValue(r, "FlEqGovReqHeadRPM");
-                        if (!string.IsNullOrEmpty(wmValue))
+                        fieldValue = Util.GetFieldValue(r, "FlEqGovReqHeadRPM");
+                        if (!string.IsNullOrEmpty(fieldValue))
                         {
-                            float govReqHeadRPM = float.Parse(wmValue);
+                            float govReqHeadRPM = float.Parse(fieldValue);
                             m_GovernorRpmSlider.SetValue(govReqHeadRPM);
                         }
 
@@ -265,7 +265,7 @@ namespace weldetro
                         {
                             // A stored mode of 0 turns the switch off and any other value turns it
                             // on. The setting read further down then overrides this.
-                            m_NormalSwitch.isOn = (escData.mode == 0) ? false : true;
+                            m_NormalSwitch.isOn = escData.mode != 0;
                             m_GovernorRpmSlider0.SetValue(escData.rpm1);
                             m_GovernorRpmSlider1.SetValue(escData.rpm2);
                             m_GovernorRpmSlider2.SetValue(escData.rpm3);
