@@ -79,22 +79,22 @@ namespace weldetro
                     {
                         // The stored text is matched by substring. Anything without "4.8", "6.0"
                         // or "8.0" is treated as 4.8V.
-                        string voltageString1 = Util.GetFieldValue(r, "voltage");
+                        string voltageString = Util.GetFieldValue(r, "voltage");
 
                         int index = 0;
                         foreach (Dropdown.OptionData d in m_VoltageDropdown.options)
                         {
                             string voltage = "4.8V";
 
-                            if (voltageString1.Contains("4.8"))
+                            if (voltageString.Contains("4.8"))
                             {
                                 voltage = "4.8V";
                             }
-                            else if (voltageString1.Contains("6.0"))
+                            else if (voltageString.Contains("6.0"))
                             {
                                 voltage = "6V";
                             }
-                            else if (voltageString1.Contains("8.0"))
+                            else if (voltageString.Contains("8.0"))
                             {
                                 voltage = "8V";
                             }
