@@ -653,8 +653,7 @@ namespace weldetro
 
             if (isConnected == true)
             {
-                bool joinRoomOnLevelLoad = applicationManager.joinRoomOnLevelLoad;
-                if (joinRoomOnLevelLoad == true)
+                if (applicationManager.joinRoomOnLevelLoad == true)
                 {
                     // The join is requested before the queue resumes, so queued room messages
                     // arrive once the join is under way.
