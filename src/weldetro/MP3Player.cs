@@ -370,11 +370,9 @@ namespace weldetro {
 
                 Debug.Log("FMOD Studio: Destroying editor system instance");
 
-                FMOD.Studio.System t1 = system;
-
                 // The handle is cleared after release so a second DestroySystem call skips the
                 // release.
-                t1.release();
+                tempsystem.release();
                 m_system.clearHandle();
 
             }
