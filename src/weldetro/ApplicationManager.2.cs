@@ -49,15 +49,6 @@ namespace weldetro
 				
 					modelStartPos = modelStartPosition.transform.position;
 					modelStartRot = modelStartPosition.transform.rotation;
-					var modelStartPosVec = WeldetroVec.zero;
-                    modelStartPosVec.x = modelStartPos.x;
-                    modelStartPosVec.y = modelStartPos.y;
-                    modelStartPosVec.z = modelStartPos.z;
-					var modelStartRotVec = WeldetroVec.zero;
-                    modelStartRotVec.x = modelStartRot.x;
-                    modelStartRotVec.y = modelStartRot.y;
-                    modelStartRotVec.z = modelStartRot.z;
-                    modelStartRotVec.w = modelStartRot.w;
 					if(!isRaceMode)
 					{
 						// A position exactly at the origin counts as unset and is skipped. The
@@ -86,12 +77,6 @@ namespace weldetro
             }
             else
             {
-				bool is3d = false;
-				var bg = FindObjectOfType<Scenery>();
-				if(bg)
-				{
-					is3d = bg.is3d;
-				}
                 // Offline, a main start position is searched for only when a ModelStart object
                 // exists. Without one, the plugin keeps its previous model start and
                 // cameraStartPosition is left unchanged.
@@ -109,15 +94,6 @@ namespace weldetro
 						
                         modelStartPos = startPos.transform.position;
                         modelStartRot = startPos.transform.rotation;
-                        var modelStartPosVec = WeldetroVec.zero;
-                        modelStartPosVec.x = modelStartPos.x;
-                        modelStartPosVec.y = modelStartPos.y;
-                        modelStartPosVec.z = modelStartPos.z;
-                        var modelStartRotVec = WeldetroVec.zero;
-                        modelStartRotVec.x = modelStartRot.x;
-                        modelStartRotVec.y = modelStartRot.y;
-                        modelStartRotVec.z = modelStartRot.z;
-                        modelStartRotVec.w = modelStartRot.w;
 						if(!isRaceMode)
 						{
 							this.modelStartPosition = modelStartPos;

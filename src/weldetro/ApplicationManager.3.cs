@@ -81,9 +81,6 @@ namespace weldetro
 						{
 							WeldetroVec vecTempCameraPos = currentState.cameraData.transform.position;
 							WeldetroVec vecTempCameraRot = currentState.cameraData.transform.orientation;
-							var upVec = currentState.cameraData.up;
-							var forwardVec = currentState.cameraData.forward;
-							var rightVec = currentState.cameraData.right;
 
 							// Plugin coordinates are flipped to Unity's left-handed frame by
 							// negating z. Example: plugin (1, 2, 3) becomes Unity (1, 2, -3).

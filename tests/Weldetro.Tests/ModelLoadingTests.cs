@@ -10,7 +10,7 @@ using Xunit;
 namespace Weldetro.Tests
 {
 	/// <summary>
-	/// Jobs 5-6: user model 1 (Trainer, trainer.unity3d), reference model 7 (Glider, glider.unity3d),
+	/// Choosing and loading models: user model 1 (Trainer, trainer.unity3d), reference model 7 (Glider, glider.unity3d),
 	/// and "biplane", a bundle without extension.
 	/// </summary>
 	public class ModelLoadingTests
