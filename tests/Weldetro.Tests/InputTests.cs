@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Weldetro.Tests
 {
-	/// <summary>Job 11: input, hotkeys, cursor, screen size and camera mask (ApplicationManager.2.cs/.3.cs).</summary>
+	/// <summary>Input, hotkeys, cursor, screen size and camera mask (ApplicationManager.ScenesAndUpdate.cs/.PluginBridge.cs).</summary>
 	public class InputTests
 	{
 		/// <summary>Queues a key press and its release; OnGUI sees both in the next frame.</summary>
