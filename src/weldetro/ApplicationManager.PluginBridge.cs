@@ -680,8 +680,8 @@ namespace weldetro
 							p.RenderProbe();
 						}
 						
-						var shadowManagers = FindObjectsOfType<RealtimeReflection>();
-						foreach (var p in shadowManagers)
+						var reflections = FindObjectsOfType<RealtimeReflection>();
+						foreach (var p in reflections)
 						{
 							p.isResetNeeded = true;
 						}
